@@ -71,9 +71,15 @@ namespace DeviceStub
                 while (true)
                 {
                     TcpClient client;
-                    try { client = listener.AcceptTcpClient(); }
-                    catch (SocketException) { return; }
-                    catch (ObjectDisposedException) { return; }
+                    try
+                    {
+                        client = listener.AcceptTcpClient();
+                    }
+                    catch (Exception)
+                    {
+                        // Stopped: the listener no longer accepts.
+                        return;
+                    }
                     new Thread(() => ServeTcp(client)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
@@ -107,7 +113,7 @@ namespace DeviceStub
                         stream.Write(new[] { (byte)(reply.Length >> 8), (byte)reply.Length }.Concat(reply).ToArray());
                     }
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
                 }
             }

@@ -170,8 +170,9 @@ namespace Tests
 
         public SerialPortHelperTests()
         {
-            device = "/tmp/ttyDev" + Environment.ProcessId;
-            program = "/tmp/ttyProg" + Environment.ProcessId;
+            var name = Guid.NewGuid().ToString("N");
+            device = "/tmp/ttyDev" + name;
+            program = "/tmp/ttyProg" + name;
             socat = Process.Start("socat", $"pty,raw,echo=0,link={device} pty,raw,echo=0,link={program}");
             for (int i = 0; i < 100 && !(File.Exists(device) && File.Exists(program)); i++)
             {
@@ -183,6 +184,8 @@ namespace Tests
         {
             socat.Kill();
             socat.WaitForExit();
+            File.Delete(device);
+            File.Delete(program);
         }
 
         private SerialPort Open(string name)
