@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using AnybusConfig.Dialogs;
 using AnybusConfig.Model;
-using AnybusConfig.Model.PredefineObjects;
+using static AnybusConfig.Model.PredefineObjects;
 using Communication.Network;
 using DelegateCommand;
 using GCSP.Dialogs;
@@ -457,7 +457,7 @@ namespace AnybusConfig
 
                     void UploadFromSerial()
                     {
-                        var projecct = new Root() { Text = LangText("Uploading") };
+                        var projecct = new Root() { Text = LangText("Uploaded Project") };
                         // The address and size of each region come from the device in the
                         // currently open project, not from the data being read.
                         var dev = Root.Components[0].Device;
@@ -545,6 +545,7 @@ namespace AnybusConfig
                         }
                         catch (Exception ex)
                         {
+                            errMsg = ex.Message;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Data transmission error"), LangText("OK"), LangText("Cancel"));
@@ -693,7 +694,7 @@ namespace AnybusConfig
                             {
                                 // Entry i + 2 must exist. If the device lists fewer subnets than
                                 // the fieldbus data declares, the upload stops with an error.
-                                if (i + 2 > list.Count)
+                                if (i + 2 >= list.Count)
                                 {
                                     errMsg = LangText("Upload subnet data error");
                                     error = true;
@@ -718,6 +719,7 @@ namespace AnybusConfig
                         }
                         catch (Exception ex)
                         {
+                            errMsg = ex.Message;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Error"), LangText("OK"), LangText("Cancel"));

@@ -530,7 +530,7 @@ namespace AnybusConfig.Model
             {
                 Text = "Retries",
                 Type = ParameterTypes.UInt16,
-                Index = 3
+                UInt16 = 3
             });
 
             query.Parameters.Add(new Parameter()
@@ -684,7 +684,7 @@ namespace AnybusConfig.Model
             {
                 Text = "Trigger Byte Address",
                 Type = ParameterTypes.UInt16,
-                Index = 1535
+                UInt16 = 1535
             });
 
             // The insert shifts the four write exchanges up by one. Lookups by ExchangeTypes from
