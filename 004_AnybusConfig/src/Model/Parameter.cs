@@ -408,9 +408,11 @@ namespace AnybusConfig.Model
                 {
                     isHex = value;
                     RaisePropertyChanged("IsHex");
-                    // Changing IsHex rebuilds the editor so it uses the matching converter and
-                    // validation.
-                    InitEditor();
+                    // Changing IsHex rebuilds an editor already built, so it uses the matching
+                    // converter and validation. Otherwise Editor builds it on first use, on the UI
+                    // thread, as copies made on worker threads (upload) must not build controls.
+                    if (editor != null)
+                        InitEditor();
                 }
             }
         }
