@@ -19,9 +19,9 @@ namespace DeviceStub
     public class DeviceStandIn
     {
         /// <summary>
-        /// Memory image at addresses 0 .. MemorySize-1, read by ReadRam and the serial Read.
+        /// The memory image spans the 32-bit address space; bytes never written read as 0.
         /// </summary>
-        public const int MemorySize = 0x1000000;
+        public const long MemorySize = 0x100000000;
         /// <summary>
         /// Status answered to RequestDevStatus: 1 is the normal state that the callers require.
         /// </summary>
@@ -31,7 +31,7 @@ namespace DeviceStub
         /// </summary>
         public const byte MaxTraceLevel = 3;
 
-        private readonly byte[] memory = new byte[MemorySize];
+        private readonly Dictionary<uint, byte> memory = new Dictionary<uint, byte>();
         // Blocks in the order they were first written, as UploadInfo lists them.
         private readonly List<KeyValuePair<ushort, List<byte>>> blocks = new List<KeyValuePair<ushort, List<byte>>>();
         private bool configuring;
@@ -158,7 +158,7 @@ namespace DeviceStub
                 case 10: // RequestDevStatus
                     return new byte[] { 10, Status };
                 case 0x01: // Erase
-                    Array.Clear(memory, 0, memory.Length);
+                    memory.Clear();
                     return reply;
                 case 0x02: // DownloadBin: offset, data
                     {
@@ -168,7 +168,7 @@ namespace DeviceStub
                             reply[0] |= 0x80;
                             return reply;
                         }
-                        Array.Copy(request, 5, memory, offset, request.Length - 5);
+                        WriteMemory(offset, request, 5, request.Length - 5);
                         return reply;
                     }
                 case 0x04: // ReadRam: address, count; 7-byte echo then the bytes
@@ -182,7 +182,7 @@ namespace DeviceStub
                             reply[0] |= 0x80;
                             return reply;
                         }
-                        Array.Copy(memory, address, reply, 7, count);
+                        Array.Copy(ReadMemory(address, count), 0, reply, 7, count);
                         return reply;
                     }
                 case 0x06: // TraceOn 06 FF 00 level, TraceOff 06 00 FF
@@ -259,6 +259,24 @@ namespace DeviceStub
             return added;
         }
 
+        private void WriteMemory(uint address, byte[] data, int index, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                memory[address + (uint)i] = data[index + i];
+            }
+        }
+
+        private byte[] ReadMemory(uint address, int count)
+        {
+            var data = new byte[count];
+            for (int i = 0; i < count; i++)
+            {
+                memory.TryGetValue(address + (uint)i, out data[i]);
+            }
+            return data;
+        }
+
         private static bool Inside(uint address, int count)
         {
             return (long)address + count <= MemorySize;
@@ -297,16 +315,15 @@ namespace DeviceStub
                     {
                         if (code == 0x01)
                         {
-                            Array.Clear(memory, 0, memory.Length);
+                            memory.Clear();
                         }
                         else if (code == 0x02)
                         {
-                            Array.Copy(reply, 8, memory, ToUInt32(reply, 3), reply[7]);
+                            WriteMemory(ToUInt32(reply, 3), reply, 8, reply[7]);
                         }
                         else if (code == 0x03)
                         {
-                            var data = new byte[reply[7]];
-                            Array.Copy(memory, ToUInt32(reply, 3), data, 0, data.Length);
+                            var data = ReadMemory(ToUInt32(reply, 3), reply[7]);
                             reply = reply.Take(8).Concat(data).Concat(new byte[1]).ToArray();
                             reply[reply.Length - 1] = (byte)reply.Take(reply.Length - 1).Sum(b => b);
                         }

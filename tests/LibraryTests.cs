@@ -64,7 +64,7 @@ namespace Tests
             var read = linker.ReadRam(16, 3);
             Assert.Equal(0, read.State);
             Assert.Equal(new byte[] { 1, 2, 3 }, read.Value);
-            var outside = linker.ReadRam(DeviceStandIn.MemorySize - 2, 16);
+            var outside = linker.ReadRam(0xFFFFFFF8, 16);
             Assert.Equal(1, outside.State);
             Assert.Null(outside.Value);
 
@@ -204,10 +204,10 @@ namespace Tests
             var image = Enumerable.Range(0, 300).Select(i => (byte)(i * 3 + 1)).ToArray();
 
             Assert.True(SerialPortHelper.ERom(port));
-            Assert.True(SerialPortHelper.DownloadProgram(port, image, 0x1000));
-            var read = SerialPortHelper.Read(port, 0x1000, 128)
-                .Concat(SerialPortHelper.Read(port, 0x1080, 128))
-                .Concat(SerialPortHelper.Read(port, 0x1100, 44));
+            Assert.True(SerialPortHelper.DownloadProgram(port, image, 0x0800D000));
+            var read = SerialPortHelper.Read(port, 0x0800D000, 128)
+                .Concat(SerialPortHelper.Read(port, 0x0800D080, 128))
+                .Concat(SerialPortHelper.Read(port, 0x0800D100, 44));
             Assert.Equal(image, read);
             Assert.True(SerialPortHelper.End(port));
         }
