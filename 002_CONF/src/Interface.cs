@@ -91,6 +91,7 @@ namespace CONF
             Interface _interface = new Interface();
             _interface.index = this.index;
             _interface.InterfaceName = this.InterfaceName;
+            _interface.Description = this.Description;
             if (parameter != null)
             {
                 _interface.parameter = (Parameter)this.parameter.Clone();

@@ -25,6 +25,7 @@ using NPOI.HSSF.UserModel;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using NPOI.HPSF;
+using Array = System.Array;
 using Microsoft.Win32;
 
 
@@ -39,14 +40,14 @@ namespace CONF
         /// <summary>
         /// 模板数据
         /// </summary>
-        private IList<node> nodes;
-        private IList<cmd> cmds;
+        private IList<Node> nodes;
+        private IList<Command> cmds;
         private IList<topic> topics;
         private class SaveMode
         {
             public IList<Device> Devices { get; set; }
-            public IList<node> Nodes { get; set; }
-            public IList<cmd> Cmds { get; set; }
+            public IList<Node> Nodes { get; set; }
+            public IList<Command> Cmds { get; set; }
             public IList<topic> Topics { get; set; }
         }
         #endregion
@@ -180,9 +181,6 @@ namespace CONF
             ofd.Filter = "*.dsn|*.dsn";
             if(ofd.ShowDialog() == true)
             {
-                ProjectService.GetService().DocumentName = ofd.FileName;
-                ProjectService.GetService().DocumentSaved = true;
-                ProjectService.GetService().DocumentLoaded = true;
                 // Deserialization restores the tree, but the Parent links are not in the file.
                 // SelfReferenceHandle rebuilds them so that the node/cmd navigation and the
                 // MonitorParent change notification work again.
@@ -356,23 +354,23 @@ namespace CONF
                         foreach (Protocol protocol in port.protocol)
                         {
                             if (protocol.nodes != null)
-                                foreach (node node in protocol.nodes)
+                                foreach (Node node in protocol.nodes)
                                 {
                                     node.Parent = protocol;
                                     node.MonitorParent = protocol;
 
                                     // On this path a node's pX entries get their monitor link even
                                     // when the node has no cmds.
-                                    foreach (pX px in node.PXs)
+                                    foreach (Parameter2 px in node.DataFields)
                                     {
                                         px.MonitorParent = node;
                                     }
-                                    if (node.cmds != null)
-                                        foreach (cmd cmd in node.cmds)
+                                    if (node.Commands != null)
+                                        foreach (Command cmd in node.Commands)
                                         {
                                             cmd.Parent = node;
                                             cmd.MonitorParent = node;
-                                            foreach (pX px in cmd.pxs)
+                                            foreach (Parameter2 px in cmd.pxs)
                                             {
                                                 px.MonitorParent = cmd;
                                             }
@@ -388,11 +386,11 @@ namespace CONF
                         foreach (Protocol protocol in port.protocol)
                         {
                             if (protocol.nodes != null)
-                                foreach (node node in protocol.nodes)
+                                foreach (Node node in protocol.nodes)
                                 {
                                     node.Parent = null;
-                                    if (node.cmds != null)
-                                        foreach (cmd cmd in node.cmds)
+                                    if (node.Commands != null)
+                                        foreach (Command cmd in node.Commands)
                                         {
                                             cmd.Parent = null;
                                         }
@@ -415,12 +413,12 @@ namespace CONF
                 if (treeView.SelectedItem is Protocol)
                 {
                     Protocol protocol = treeView.SelectedItem as Protocol;
-                    if (protocol.type == 0 || protocol.type == 6) //modbus 或者是 104 才能插入， 103为装置不能插入
+                    if (protocol.Kind == 0 || protocol.Kind == 6) //modbus 或者是 104 才能插入， 103为装置不能插入
                     {
                         e.CanExecute = true;
                     }
                 }
-                else if (treeView.SelectedItem is node)
+                else if (treeView.SelectedItem is Node)
                 {
                     e.CanExecute = true;
                 }
@@ -435,15 +433,15 @@ namespace CONF
                 if (treeView.SelectedItem is Protocol)
                 {
                     Protocol protocol = treeView.SelectedItem as Protocol;
-                    if (protocol != null && protocol.type == 0)
+                    if (protocol != null && protocol.Kind == 0)
                     {
                         // A new node is a clone of the first template node, so the template must
                         // provide at least one node.
-                        node newnode = (node)nodes[0].Clone();
+                        Node newnode = (Node)nodes[0].Clone();
 
                         if (protocol.nodes == null)
                         {
-                            protocol.nodes = new System.Collections.ObjectModel.ObservableCollection<node>();
+                            protocol.nodes = new System.Collections.ObjectModel.ObservableCollection<Node>();
                         }
                         // The limit is checked against the protocol-wide count from
                         // GetTotalNodeCount, not only against this protocol's own list.
@@ -466,12 +464,12 @@ namespace CONF
                             // the lowest address, starting from 2, that no sibling already uses.
                             // Example: siblings at 2, 3 and 5 give 4. Every sibling node is
                             // assumed to have at least one pX.
-                            if (newnode.PXs.Count != 0 && newnode.PXs[0].type== 1) //修改站地址
+                            if (newnode.DataFields.Count != 0 && newnode.DataFields[0].type== 1) //修改站地址
                             {
                                 HashSet<int> station_address = new HashSet<int>();
-                                foreach (node item in protocol.nodes)
+                                foreach (Node item in protocol.nodes)
                                 {
-                                    station_address.Add(item.PXs[0].unsigned_char_value);
+                                    station_address.Add(item.DataFields[0].unsigned_char_value);
                                 }
 
                                 int candidate = 2;
@@ -481,7 +479,7 @@ namespace CONF
                                 }
                                 // The cast to byte wraps for candidates above 255. That can only
                                 // happen once 2 through 255 are all taken.
-                                newnode.PXs[0].unsigned_char_value = (byte)candidate;
+                                newnode.DataFields[0].unsigned_char_value = (byte)candidate;
                             }
 
                             newnode.Parent = protocol;
@@ -496,7 +494,7 @@ namespace CONF
                             MessageBox.Show("the number of node reachs the maximum, the action has been refused!");
                         }
                     }
-                    else if(protocol!=null && protocol.type == 6)
+                    else if(protocol!=null && protocol.Kind == 6)
                     {
                         SelectTopicDialog selectTopic = new Dialogs.SelectTopicDialog() { Owner = this};
                         selectTopic.ItemsSource = topics;
@@ -517,7 +515,7 @@ namespace CONF
                         }
                     }
                 }
-                else if (treeView.SelectedItem is node)
+                else if (treeView.SelectedItem is Node)
                 {
                     SelectCmdDialog selectCmd = new Dialogs.SelectCmdDialog() { Owner = this };
                     selectCmd.ItemsSource = cmds;
@@ -526,10 +524,10 @@ namespace CONF
                     selectCmd.Top = p.Y + Top;
                     if (selectCmd.ShowDialog() == true)
                     {
-                        node temp = treeView.SelectedItem as node;
-                        cmd  tempCmd = selectCmd.SelectedCmd.Clone() as cmd;
+                        Node temp = treeView.SelectedItem as Node;
+                        Command  tempCmd = selectCmd.SelectedCmd.Clone() as Command;
 
-                        if (temp.cmds == null) temp.cmds = new System.Collections.ObjectModel.ObservableCollection<cmd>();
+                        if (temp.Commands == null) temp.Commands = new System.Collections.ObjectModel.ObservableCollection<Command>();
                         // The cmd limit is counted across the whole owning protocol through
                         // temp.Parent, not per node.
                         int total_cmds = temp.Parent.GetTotalcmdCount();
@@ -538,15 +536,15 @@ namespace CONF
                             StringBuilder sb = new StringBuilder();
                             sb.AppendLine("Inser a new Cmd:");
                             sb.AppendFormat("total numbers of previous: {0}\n", total_cmds);
-                            sb.AppendFormat("Maximum of Cmds: {0}\n", temp.Parent.cmdMaxNum);
+                            sb.AppendFormat("Maximum of Cmds: {0}\n", temp.Parent.MaxCommandCount);
                             sb.AppendLine();
                             return sb.ToString();
                         });
-                        if (total_cmds < temp.Parent.cmdMaxNum)
+                        if (total_cmds < temp.Parent.MaxCommandCount)
                         {
                             tempCmd.MonitorParent = temp;
                             tempCmd.Parent = temp;
-                            temp.cmds.Add(tempCmd);
+                            temp.Commands.Add(tempCmd);
                             temp.SetChanged(null);
                         }
                         else
@@ -566,15 +564,15 @@ namespace CONF
             {
                 // Only nodes and cmds can be removed. Ports, protocols and the device are fixed by
                 // the template.
-                e.CanExecute = treeView.SelectedItem is node || treeView.SelectedItem is cmd;
+                e.CanExecute = treeView.SelectedItem is Node || treeView.SelectedItem is Command;
             }
         }
 
         private void RemoveCommandExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            if (treeView.SelectedItem is node)
+            if (treeView.SelectedItem is Node)
             {
-                node node = treeView.SelectedItem as node;
+                Node node = treeView.SelectedItem as Node;
                 log.Debug(() =>
                 {
                     StringBuilder sb = new StringBuilder();
@@ -589,19 +587,19 @@ namespace CONF
                 node.SetChanged(null);
                 node.Parent.nodes.Remove(node);
             }
-            else if (treeView.SelectedItem is cmd)
+            else if (treeView.SelectedItem is Command)
             {
-                cmd cmd = treeView.SelectedItem as cmd;
+                Command cmd = treeView.SelectedItem as Command;
                 log.Debug(() =>
                 {
                     StringBuilder sb = new StringBuilder();
                     sb.AppendLine("Remove Cmd:");
                     sb.AppendFormat("total numbers of previous: {0}\n", cmd.Parent.Parent.GetTotalcmdCount());
-                    sb.AppendFormat("Maximum of Cmds: {0}\n", cmd.Parent.Parent.cmdMaxNum);
+                    sb.AppendFormat("Maximum of Cmds: {0}\n", cmd.Parent.Parent.MaxCommandCount);
                     return sb.ToString();
                 });
                 cmd.SetChanged(null);
-                cmd.Parent.cmds.Remove(cmd);
+                cmd.Parent.Commands.Remove(cmd);
             }
         }
         private void CopyCommandCanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -609,7 +607,7 @@ namespace CONF
             var temp = treeView.SelectedItem;
             if (temp != null)
             {
-                if ((temp is node) || (temp is cmd))
+                if ((temp is Node) || (temp is Command))
                 {
                     e.CanExecute = true;
                 }
@@ -638,9 +636,9 @@ namespace CONF
         private void PasteCommandCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {//粘贴
             var temp = ClipboardService.GetService().Data;
-            if (temp is node)
+            if (temp is Node)
             {
-                if ((treeView.SelectedItem is Protocol) || (treeView.SelectedItem is node))
+                if ((treeView.SelectedItem is Protocol) || (treeView.SelectedItem is Node))
                 {
                     e.CanExecute = true;
                 }
@@ -649,9 +647,9 @@ namespace CONF
                     e.CanExecute = false;
                 }
             }
-            else if (temp is cmd)
+            else if (temp is Command)
             {
-                if ((treeView.SelectedItem is node) || (treeView.SelectedItem is cmd))
+                if ((treeView.SelectedItem is Node) || (treeView.SelectedItem is Command))
                 {
                     e.CanExecute = true;
                 }
@@ -673,9 +671,9 @@ namespace CONF
         private void PasteCommandExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             var temp = ClipboardService.GetService().Data;
-            if (temp is node)
+            if (temp is Node)
             {
-                node node = temp as node;
+                Node node = temp as Node;
                 int node_count = node.Parent.GetTotalNodeCount();
                 int cmd_count = node.Parent.GetTotalcmdCount();
                 // The node is pasted only while the count after adding one stays below NodeMaxNum.
@@ -683,15 +681,15 @@ namespace CONF
                 if (node_count + 1 < node.Parent.NodeMaxNum) //node没有超限
                 {
                     int current_cmd_count = 0;
-                    if (node.cmds != null)
+                    if (node.Commands != null)
                     {
-                        current_cmd_count = node.cmds.Count;
+                        current_cmd_count = node.Commands.Count;
                     }
                     // The cmds carried by the copied node are added to the protocol-wide cmd total
                     // before the cmd limit is compared.
-                    if (current_cmd_count + cmd_count < node.Parent.cmdMaxNum)//查询没有超限
+                    if (current_cmd_count + cmd_count < node.Parent.MaxCommandCount)//查询没有超限
                     {
-                        node copyNode = node.Clone() as node;
+                        Node copyNode = node.Clone() as Node;
                         copyNode.Parent = node.Parent;
                         copyNode.MonitorParent = node.MonitorParent;
                         node.Parent.nodes.Add(copyNode);
@@ -707,15 +705,15 @@ namespace CONF
                     MessageBox.Show("the number of node will be more over the maximum, the action has been refused!");
                 }
             }
-            else if (temp is cmd)
+            else if (temp is Command)
             {
-                cmd cmd = temp as cmd;
+                Command cmd = temp as Command;
                 // A pasted cmd is appended without a cmd-limit check and without raising
                 // SetChanged.
-                cmd newCmd = cmd.Clone() as cmd;
+                Command newCmd = cmd.Clone() as Command;
                 newCmd.Parent = cmd.Parent;
                 newCmd.MonitorParent = cmd.MonitorParent;
-                cmd.Parent.cmds.Add(newCmd);
+                cmd.Parent.Commands.Add(newCmd);
             }
         }
 
@@ -723,26 +721,26 @@ namespace CONF
         {
             if (this.IsLoaded)
             {
-                if (treeView.SelectedItem is node)
+                if (treeView.SelectedItem is Node)
                 {
-                    node node = treeView.SelectedItem as node;
+                    Node node = treeView.SelectedItem as Node;
                     // Move Up is disabled for the first entry in the list. Move Down is disabled
                     // for the last entry.
                     e.CanExecute = node.Parent.nodes.IndexOf(node) != 0;
                 }
-                else if (treeView.SelectedItem is cmd)
+                else if (treeView.SelectedItem is Command)
                 {
-                    cmd cmd = treeView.SelectedItem as cmd;
-                    e.CanExecute = cmd.Parent.cmds.IndexOf(cmd) != 0;
+                    Command cmd = treeView.SelectedItem as Command;
+                    e.CanExecute = cmd.Parent.Commands.IndexOf(cmd) != 0;
                 }
             }
         }
 
         private void MoveUpExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            if (treeView.SelectedItem is node)
+            if (treeView.SelectedItem is Node)
             {
-                node node = treeView.SelectedItem as node;
+                Node node = treeView.SelectedItem as Node;
                 int index = node.Parent.nodes.IndexOf(node);
                 // The item is removed and then reinserted so that the ObservableCollection raises
                 // notifications and the tree reorders. The CanExecute checks above keep index - 1
@@ -750,27 +748,27 @@ namespace CONF
                 node.Parent.nodes.RemoveAt(index);
                 node.Parent.nodes.Insert(index - 1, node);
             }
-            else if (treeView.SelectedItem is cmd)
+            else if (treeView.SelectedItem is Command)
             {
-                cmd cmd = treeView.SelectedItem as cmd;
-                int index = cmd.Parent.cmds.IndexOf(cmd);
-                cmd.Parent.cmds.RemoveAt(index);
-                cmd.Parent.cmds.Insert(index - 1, cmd);
+                Command cmd = treeView.SelectedItem as Command;
+                int index = cmd.Parent.Commands.IndexOf(cmd);
+                cmd.Parent.Commands.RemoveAt(index);
+                cmd.Parent.Commands.Insert(index - 1, cmd);
             }
         }
         private void MoveDownCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             if (this.IsLoaded)
             {
-                if (treeView.SelectedItem is node)
+                if (treeView.SelectedItem is Node)
                 {
-                    node node = treeView.SelectedItem as node;
+                    Node node = treeView.SelectedItem as Node;
                     e.CanExecute = node.Parent.nodes.IndexOf(node) != ((int)(node.Parent.nodes.Count - 1));
                 }
-                else if (treeView.SelectedItem is cmd)
+                else if (treeView.SelectedItem is Command)
                 {
-                    cmd cmd = treeView.SelectedItem as cmd;
-                    e.CanExecute = cmd.Parent.cmds.IndexOf(cmd) != ((int)(cmd.Parent.cmds.Count - 1));
+                    Command cmd = treeView.SelectedItem as Command;
+                    e.CanExecute = cmd.Parent.Commands.IndexOf(cmd) != ((int)(cmd.Parent.Commands.Count - 1));
                 }
             }
         }
@@ -778,19 +776,19 @@ namespace CONF
         {
             if (this.IsLoaded)
             {
-                if (treeView.SelectedItem is node)
+                if (treeView.SelectedItem is Node)
                 {
-                    node node = treeView.SelectedItem as node;
+                    Node node = treeView.SelectedItem as Node;
                     int index = node.Parent.nodes.IndexOf(node);
                     node.Parent.nodes.RemoveAt(index);
                     node.Parent.nodes.Insert(index + 1, node);
                 }
-                else if (treeView.SelectedItem is cmd)
+                else if (treeView.SelectedItem is Command)
                 {
-                    cmd cmd = treeView.SelectedItem as cmd;
-                    int index = cmd.Parent.cmds.IndexOf(cmd);
-                    cmd.Parent.cmds.RemoveAt(index);
-                    cmd.Parent.cmds.Insert(index + 1, cmd);
+                    Command cmd = treeView.SelectedItem as Command;
+                    int index = cmd.Parent.Commands.IndexOf(cmd);
+                    cmd.Parent.Commands.RemoveAt(index);
+                    cmd.Parent.Commands.Insert(index + 1, cmd);
                 }
             }
 
@@ -1386,14 +1384,14 @@ namespace CONF
                     {
                         foreach (Protocol protocol in port.protocol)
                         {
-                            foreach (node node in protocol.nodes)
+                            foreach (Node node in protocol.nodes)
                             {
                                 // The cmds are ordered with Compairator on a copy of the list.
                                 // Addresses are then assigned in that order, and the node's own
                                 // cmd order is left unchanged.
-                                List<cmd> sort_cmds = node.cmds.ToList<cmd>();
-                                SortClass<cmd>.Sort(sort_cmds, new Compairator());
-                                foreach (cmd cmd in sort_cmds)
+                                List<Command> sort_cmds = node.Commands.ToList<Command>();
+                                SortClass<Command>.Sort(sort_cmds, new Compairator());
+                                foreach (Command cmd in sort_cmds)
                                 {
                                     int type = cmd.type;
 
@@ -1521,7 +1519,7 @@ namespace CONF
                     pass.Owner = Application.Current.MainWindow;
                     if (pass.ShowDialog() == true)
                     {
-                        devices[0].SetPassword(pass.Password);
+                        devices[0].SetPassword(pass.NewPassword);
                         return;
                     }
                     else
@@ -1796,8 +1794,8 @@ namespace CONF
                                 // columns named after its pX showName. Rows that produce an equal
                                 // node are then merged into that same node, so several rows add
                                 // several cmds to one node.
-                                node node = (node)(this.nodes[0]).Clone();
-                                foreach (pX px in node.PXs)
+                                Node node = (Node)(this.nodes[0]).Clone();
+                                foreach (Parameter2 px in node.DataFields)
                                 {
                                     switch (px.type)
                                     {
@@ -1862,7 +1860,7 @@ namespace CONF
                                     finishInfo = string.Format("数据不合法：{0} 行， {1} 列", rowindex, dic["功能码"]);
                                     break;
                                 }
-                                cmd cmd = null;
+                                Command cmd = null;
                                 //遍历cmds中，查找功能码相同的命令
                                 foreach (var modbusCmd in this.cmds)
                                 {
@@ -1871,7 +1869,7 @@ namespace CONF
                                     // wins.
                                     if (modbusCmd.pxs[0].unsigned_char_value == cmdindex)
                                     {
-                                        cmd = (cmd)modbusCmd.Clone();
+                                        cmd = (Command)modbusCmd.Clone();
                                         break;
                                     }
                                 }
@@ -1881,7 +1879,7 @@ namespace CONF
                                     finishInfo = string.Format("功能码无效：{0} 行， {1} 列", rowindex, dic["功能码"]);
                                     break;
                                 }
-                                foreach (pX px in cmd.pxs)
+                                foreach (Parameter2 px in cmd.pxs)
                                 {
                                     if (px.showName != "功能码")
                                     {
@@ -1938,15 +1936,15 @@ namespace CONF
 
                                 if (!finish)
                                 {
-                                    if (node.cmds == null)
+                                    if (node.Commands == null)
                                     {
-                                        node.cmds = new System.Collections.ObjectModel.ObservableCollection<cmd>();
+                                        node.Commands = new System.Collections.ObjectModel.ObservableCollection<Command>();
                                     }
 
                                     // A row's cmd is attached only when every field parsed. A new
                                     // node is added to the port's first protocol, whose node list
                                     // is created if it is missing.
-                                    node.cmds.Add(cmd);//添加cmd
+                                    node.Commands.Add(cmd);//添加cmd
                                     cmd.Parent = node;
                                     cmd.MonitorParent = node;
 
@@ -1954,7 +1952,7 @@ namespace CONF
                                     {
                                         if (serialport.protocol[0].nodes == null)
                                         {
-                                            serialport.protocol[0].nodes = new System.Collections.ObjectModel.ObservableCollection<node>();
+                                            serialport.protocol[0].nodes = new System.Collections.ObjectModel.ObservableCollection<Node>();
                                         }
                                         node.Parent = serialport.protocol[0];
                                         node.MonitorParent = serialport.protocol[0];
@@ -2021,14 +2019,14 @@ namespace CONF
                     int serialNumber = port.index;
                     foreach (Protocol protocol in port.protocol)
                     {
-                        foreach (node node in protocol.nodes)
+                        foreach (Node node in protocol.nodes)
                         {
                             if (!title.ContainsKey("Port"))
                             {
                                 titleRow.CreateCell(cellIndex).SetCellValue("Port");
                                 title.Add("Port", cellIndex++);
                             }
-                            foreach (pX px in node.PXs)
+                            foreach (Parameter2 px in node.DataFields)
                             {
                                 if (!title.ContainsKey(px.showName))
                                 {
@@ -2036,7 +2034,7 @@ namespace CONF
                                     title.Add(px.showName, cellIndex++);
                                 }
                             }
-                            foreach (cmd cmd in node.cmds)
+                            foreach (Command cmd in node.Commands)
                             {
                                 row = sheet.CreateRow(rowIndex++);
                                 int portindex =title["Port"];
@@ -2048,7 +2046,7 @@ namespace CONF
                                 }
                                 row.Cells[portindex].SetCellValue(serialNumber);
 
-                                foreach (pX px in node.PXs)
+                                foreach (Parameter2 px in node.DataFields)
                                 {
                                     switch (px.type)
                                     {
@@ -2072,7 +2070,7 @@ namespace CONF
                                             break;
                                     }
                                 }
-                                foreach (pX px in node.PXs)
+                                foreach (Parameter2 px in node.DataFields)
                                 {
                                     if (!title.ContainsKey(px.showName))
                                     {
@@ -2081,7 +2079,7 @@ namespace CONF
                                     }
                                 }
 
-                                foreach (pX px in cmd.pxs)
+                                foreach (Parameter2 px in cmd.pxs)
                                 {
                                     if (!title.ContainsKey(px.showName))
                                     {

@@ -16,8 +16,8 @@ namespace CONF
         private Dictionary<int, Interface> interfaces;
         private Dictionary<int, Protocol> protocols;
         private Dictionary<int, Parameter> parameters;
-        private Dictionary<int, node> nodes;
-        private Dictionary<int, cmd> cmds;
+        private Dictionary<int, Node> nodes;
+        private Dictionary<int, Command> cmds;
         private Dictionary<int, string> descriptions;
         private Dictionary<int, topic> topics;
         /// <summary>
@@ -177,11 +177,11 @@ namespace CONF
         /// Each getter returns a new list copy of the cached values. They are empty until
         /// ParseDevice has run.
         /// </summary>
-        public IList<node> Nodes
+        public IList<Node> Nodes
         {
             get
             {
-                var l = new List<node>();
+                var l = new List<Node>();
                 foreach (var n in nodes.Values)
                 {
                     l.Add(n);
@@ -190,11 +190,11 @@ namespace CONF
             }
         }
 
-        public IList<cmd> Cmds
+        public IList<Command> Cmds
         {
             get
             {
-                var l = new List<cmd>();
+                var l = new List<Command>();
                 foreach (var n in cmds.Values)
                 {
                     l.Add(n);
@@ -233,8 +233,8 @@ namespace CONF
             interfaces = new Dictionary<int, Interface>();
             protocols = new Dictionary<int, Protocol>();
             parameters = new Dictionary<int, Parameter>();
-            nodes = new Dictionary<int, node>();
-            cmds = new Dictionary<int, cmd>();
+            nodes = new Dictionary<int, Node>();
+            cmds = new Dictionary<int, Command>();
             descriptions = new Dictionary<int, string>();
             topics = new Dictionary<int, topic>();
         }
@@ -390,7 +390,7 @@ namespace CONF
                     // name.
                     if (key.Contains("name"))
                     {
-                        interf.name = d[key].Trim().Trim('"');
+                        interf.InterfaceName = d[key].Trim().Trim('"');
                     }
                     else if (key.Contains("parameter"))
                     {
@@ -438,11 +438,11 @@ namespace CONF
                     // NodeMaxNum branch is never reached. The same happens with cmdMaxNum.
                     if (key.Contains("type"))
                     {
-                        protocol.type = Convert.ToInt32(d[key].Trim().Trim('"'));
+                        protocol.Kind = Convert.ToInt32(d[key].Trim().Trim('"'));
                     }
                     else if (key.Contains("name"))
                     {
-                        protocol.name = d[key].Trim().Trim('"');
+                        protocol.ProtocolName = d[key].Trim().Trim('"');
                     }
                     else if (key.Contains("parameter"))
                     {
@@ -458,7 +458,7 @@ namespace CONF
                     }
                     else if (key.Contains("cmdNum"))
                     {
-                        protocol.cmdNum = Convert.ToInt32(d[key].Trim().Trim('"'));
+                        protocol.CommandCount = Convert.ToInt32(d[key].Trim().Trim('"'));
                     }
                     else if (key.Contains("NodeMaxNum"))
                     {
@@ -466,7 +466,7 @@ namespace CONF
                     }
                     else if (key.Contains("cmdMaxNum"))
                     {
-                        protocol.cmdMaxNum = Convert.ToInt32(d[key].Trim().Trim('"'));
+                        protocol.MaxCommandCount = Convert.ToInt32(d[key].Trim().Trim('"'));
                     }
                     else if (key.Contains("description"))
                     {
@@ -491,7 +491,7 @@ namespace CONF
             {
                 var para = new Parameter();
                 para.index = parameterIndex;
-                para.pxs = new List<pX>();
+                para.DataFields = new List<Parameter2>();
                 var d = dic["parameter"][parameterIndex];
                 foreach (var key in d.Keys)
                 {
@@ -499,7 +499,7 @@ namespace CONF
                     // number-only text becomes a pX of that type with no name shown.
                     if (key.Contains("p"))
                     {
-                        para.pxs.Add(Parse(key, d[key]));
+                        para.DataFields.Add(Parse(key, d[key]));
                     }
                 }
                 parameters.Add(parameterIndex, para);
@@ -513,11 +513,11 @@ namespace CONF
         {
             foreach (var k in dic["cmd"].Keys)
             {
-                var cm = new cmd();
+                var cm = new Command();
                 // The section key, which is the type, is the default. A type line inside the
                 // section sets it again to the same value.
                 cm.type = k;
-                cm.pxs = new List<pX>();
+                cm.pxs = new List<Parameter2>();
                 var d = dic["cmd"][k];
                 foreach (var key in d.Keys)
                 {
@@ -546,7 +546,7 @@ namespace CONF
             {
                 var cm = new topic();
                 cm.type = k;
-                cm.pxs = new List<pX>();
+                cm.pxs = new List<Parameter2>();
                 var d = dic["topic"][k];
                 foreach (var key in d.Keys)
                 {
@@ -572,7 +572,7 @@ namespace CONF
             foreach (var k in dic["node"].Keys)
             {
                 var d = dic["node"][k];
-                var n = new node();
+                var n = new Node();
                 foreach (var key in d.Keys)
                 {
                     var v = d[key];
@@ -581,7 +581,7 @@ namespace CONF
                     if (!string.IsNullOrEmpty(v) && key.Contains("p"))
                     {
                         var p = Parse(key, v);
-                        n.PXs.Add(p);
+                        n.DataFields.Add(p);
                     }
                 }
                 nodes.Add(k, n);
@@ -595,9 +595,9 @@ namespace CONF
         /// 502 in the range 1..65535. An empty value still yields one element, so the type
         /// conversion throws.
         /// </summary>
-        public pX Parse(string name, string value)
+        public Parameter2 Parse(string name, string value)
         {
-            pX ret = new pX();
+            Parameter2 ret = new Parameter2();
             ret.name = name;
             var dataArray = value.Split(new char[] { ',' });
             if (dataArray.Length > 0)

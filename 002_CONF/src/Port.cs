@@ -49,6 +49,10 @@ namespace CONF
                 if (m_interface != value)
                 {
                     m_interface = value;
+                    if (m_interface != null)
+                    {
+                        m_interface.MonitorParent = this;
+                    }
                     OnRaisePropertyChanged("_interface");
                 }
             }

@@ -203,6 +203,7 @@ namespace CONF
             protocol.CommandCount = this.CommandCount;
             protocol.MaxCommandCount = this.MaxCommandCount;
             protocol.NodeMaxNum = this.NodeMaxNum;
+            protocol.Description = this.Description;
 
             if (parameter != null)
             {
@@ -219,6 +220,18 @@ namespace CONF
                     newnode.Parent = protocol;
                     newnode.MonitorParent = protocol;
                     protocol.nodes.Add(newnode);
+                }
+            }
+
+            protocol.topics = new ObservableCollection<topic>();
+            if (topics != null)
+            {
+                foreach (topic item in topics)
+                {
+                    topic newtopic = (topic)item.Clone();
+                    newtopic.Parent = protocol;
+                    newtopic.MonitorParent = protocol;
+                    protocol.topics.Add(newtopic);
                 }
             }
             return protocol;
@@ -276,7 +289,10 @@ namespace CONF
                         memory.Write(data, 0, data.Length);
                     }
                 }
-
+                else
+                {
+                    memory.WriteByte((byte)0);
+                }
             }
             return memory.ToArray();
         }

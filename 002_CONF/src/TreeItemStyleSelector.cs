@@ -33,11 +33,11 @@ namespace CONF
             {
                 return Protocol;
             }
-            else if (item is node)
+            else if (item is Node)
             {
                 return Node;
             }
-            else if (item is cmd)
+            else if (item is Command)
             {
                 return Cmd;
             }

@@ -29,11 +29,11 @@ namespace CONF
             {
                 return Protocol;
             }
-            else if (item is node)
+            else if (item is Node)
             {
                 return Node;
             }
-            else if (item is cmd)
+            else if (item is Command)
             {
                 return Cmd;
             }
@@ -63,9 +63,9 @@ namespace CONF
 
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            if (item is pX)
+            if (item is Parameter2)
             {
-                switch ((item as pX).type)
+                switch ((item as Parameter2).type)
                 {
                     case 0:
                         return String;

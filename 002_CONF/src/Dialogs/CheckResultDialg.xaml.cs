@@ -30,7 +30,7 @@ namespace CONF.Dialogs
 				{
 					log.Error("Device is null !!!" + Environment.NewLine + Environment.NewLine);
 				}
-				var cmds = new List<cmd>();
+				var cmds = new List<Command>();
 				foreach (Port port in Device.Children)
 				{
 					if (port.protocol != null)
@@ -39,11 +39,11 @@ namespace CONF.Dialogs
 						{
 							if (prtc.nodes != null)
 							{
-								foreach (node node in prtc.nodes)
+								foreach (Node node in prtc.nodes)
 								{
-									if (node.cmds != null)
+									if (node.Commands != null)
 									{
-										foreach (cmd cmd in node.cmds)
+										foreach (Command cmd in node.Commands)
 										{
 											cmds.Add(cmd);
 										}
@@ -59,7 +59,7 @@ namespace CONF.Dialogs
 				{
 					StringBuilder sb = new StringBuilder();
 					sb.AppendLine("All cmds for checking...");
-					foreach (cmd cmd in cmds)
+					foreach (Command cmd in cmds)
 					{
 						sb.AppendLine(cmd.name);
 					}
@@ -181,9 +181,9 @@ namespace CONF.Dialogs
 			CheckConflict();
 		}
 
-	private System.Collections.Generic.IList<cmd> allcmds;
+	private System.Collections.Generic.IList<Command> allcmds;
 
-		public System.Collections.Generic.IList<cmd> TypedCmds
+		public System.Collections.Generic.IList<Command> TypedCmds
 		{
 			get
 			{
@@ -202,7 +202,7 @@ namespace CONF.Dialogs
 			if (typedcmds != null)
 			{
 				List<CheckItem> items = new List<CheckItem>();
-				foreach (cmd cmd in typedcmds)
+				foreach (Command cmd in typedcmds)
 				{
 					items.Add(new CheckItem
 					{
@@ -218,7 +218,7 @@ namespace CONF.Dialogs
 		private int OutputRegionOffset;
 		private IList<ConflictDectionItem> inputSource;
 		private IList<ConflictDectionItem> outputSource;
-		private IList<cmd> typedcmds;
+		private IList<Command> typedcmds;
 		/// <summary>
 		/// Resets only the cells that belong to the device areas, so the None padding set on load
 		/// is kept.
@@ -509,7 +509,7 @@ namespace CONF.Dialogs
 			get;
 			set;
 		}
-		public cmd Cmd
+		public Command Cmd
 		{
 			get;
 			set;

@@ -14,4 +14,14 @@ namespace CONF.Dialogs
         Swap = 3,
         Conflict =4
     }
+
+    /// <summary>
+    /// 冲突检测表的一行：起始地址与16个字节的状态
+    /// </summary>
+    public class ConflictDectionItem
+    {
+        public int Index { get; set; }
+
+        public System.Collections.ObjectModel.ObservableCollection<ConflictDectionItemSates> Items { get; set; }
+    }
 }

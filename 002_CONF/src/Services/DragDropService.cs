@@ -94,31 +94,31 @@ namespace CONF.Services
                     // Created on demand so the first drop onto an empty item works.
                     if (parent.nodes == null)
                     {
-                        parent.nodes = new ObservableCollection<node>();
+                        parent.nodes = new ObservableCollection<Node>();
                     }
-                    node data = e.Data.GetData(typeof(node)) as node;
+                    Node data = e.Data.GetData(typeof(Node)) as Node;
                     if (data != null)
                     {
-                        node item = (node) data.Clone();
+                        Node item = (Node) data.Clone();
                         // The clone is re-parented before being added, so it never keeps the
                         // template's parent.
                         item.Parent = parent;
                         parent.nodes.Add(item);
                     }
                 }
-                else if (dataContext is node)
+                else if (dataContext is Node)
                 {
-                    node targetNode = dataContext as node;
-                    if (targetNode.cmds == null)
+                    Node targetNode = dataContext as Node;
+                    if (targetNode.Commands == null)
                     {
-                        targetNode.cmds = new ObservableCollection<cmd>();
+                        targetNode.Commands = new ObservableCollection<Command>();
                     }
-                    cmd cmd = e.Data.GetData(typeof(cmd)) as cmd;
+                    Command cmd = e.Data.GetData(typeof(Command)) as Command;
                     if (cmd != null)
                     {
-                        cmd newCmd = (cmd) cmd.Clone();
+                        Command newCmd = (Command) cmd.Clone();
                         newCmd.Parent = targetNode;
-                        targetNode.cmds.Add(newCmd);
+                        targetNode.Commands.Add(newCmd);
                     }
                 }
             }
@@ -142,11 +142,11 @@ namespace CONF.Services
                         e.Effects = DragDropEffects.None;
                         e.Handled = true;
                     }
-                    else if ((dataContext is Protocol) && (dataType == typeof(node)))
+                    else if ((dataContext is Protocol) && (dataType == typeof(Node)))
                     {
                         // Nodes are accepted only by protocols whose type is 0; every other type
                         // refuses them.
-                        if ((dataContext as Protocol).type == 0)
+                        if ((dataContext as Protocol).Kind == 0)
                         {
                             e.Effects = DragDropEffects.Copy | DragDropEffects.Move;
                             e.Handled = true;
@@ -157,7 +157,7 @@ namespace CONF.Services
                             e.Handled = true;
                         }
                     }
-                    else if ((dataContext is node) && (dataType == typeof(cmd)))
+                    else if ((dataContext is Node) && (dataType == typeof(Command)))
                     {
                         e.Effects = DragDropEffects.Copy | DragDropEffects.Move;
                         e.Handled = true;

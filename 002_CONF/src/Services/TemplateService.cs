@@ -8,13 +8,13 @@ namespace CONF.Services
         /// Returns a clone of the first template whose first parameter's value equals funcCode, or
         /// null if none matches. Throws if Cmds is null or a template has no parameters.
         /// </summary>
-        public static cmd CreateCmdByFuncCode(int funcCode)
+        public static Command CreateCmdByFuncCode(int funcCode)
         {
-            foreach (cmd cmd in Cmds)
+            foreach (Command cmd in Cmds)
             {
                 if (funcCode == cmd.pxs[0].unsigned_char_value)
                 {
-                    return (cmd) cmd.Clone();
+                    return (Command) cmd.Clone();
                 }
             }
             return null;
@@ -23,11 +23,11 @@ namespace CONF.Services
         /// <summary>
         /// Always clones the first template node; throws if the list is set but empty.
         /// </summary>
-        public static node CreateNode()
+        public static Node CreateNode()
         {
             if (!ReferenceEquals(nodes, null))
             {
-                return (node) nodes[0].Clone();
+                return (Node) nodes[0].Clone();
             }
             return null;
         }
@@ -47,9 +47,9 @@ namespace CONF.Services
             return null;
         }
 
-        public static IList<cmd> Cmds { get; set; }
+        public static IList<Command> Cmds { get; set; }
 
-        public static IList<node> nodes { get; set; }
+        public static IList<Node> nodes { get; set; }
 
         public static IList<topic> Topics { get; set; }
     }
