@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 
@@ -8,88 +7,17 @@ namespace CONF
     /// <summary>
     /// 协议(type 6)的主题
     /// </summary>
-    public class topic : ICloneable, IChangeStateMonitor
+    public class topic : PxsObject, ICloneable
     {
-        /// <summary>
-        /// 主题类型
-        /// </summary>
-        public int type { get; set; }
-
-        /// <summary>
-        /// 主题名称
-        /// </summary>
-        public string name { get; set; }
-
-        [JsonIgnore]
-        private IList<Parameter2> m_pxs;
-        /// <summary>
-        /// 主题的字段
-        /// </summary>
-        public IList<Parameter2> pxs
-        {
-            get { return m_pxs; }
-            set
-            {
-                m_pxs = value;
-                if (m_pxs != null)
-                {
-                    foreach (Parameter2 item in m_pxs)
-                    {
-                        item.MonitorParent = this;
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// 父级协议
         /// </summary>
         [JsonIgnore]
         public Protocol Parent { get; set; }
 
-        /// <summary>
-        /// 所属的根节点
-        /// </summary>
-        [JsonIgnore]
-        public IChangeStateMonitor Root { get; set; }
-
-        /// <summary>
-        /// 直属的父节点
-        /// </summary>
-        [JsonIgnore]
-        public IChangeStateMonitor MonitorParent { get; set; }
-
-        public void SetChanged(IChangeStateMonitor child = null)
-        {
-            if (Root != null)
-            {
-                Root.SetChanged(null);
-                if (child != null)
-                {
-                    child.Root = Root;
-                }
-            }
-            else if (MonitorParent != null)
-            {
-                MonitorParent.SetChanged(this);
-            }
-        }
-
         public object Clone()
         {
-            topic newtopic = new topic();
-            newtopic.type = type;
-            newtopic.name = name;
-            if (pxs != null)
-            {
-                List<Parameter2> list = new List<Parameter2>();
-                foreach (Parameter2 px in pxs)
-                {
-                    list.Add((Parameter2)px.Clone());
-                }
-                newtopic.pxs = list;
-            }
-            return newtopic;
+            return CloneTo(new topic());
         }
 
         /// <summary>
@@ -99,15 +27,7 @@ namespace CONF
         {
             MemoryStream memory = new MemoryStream();
             memory.WriteByte((byte)type);
-            if (pxs != null)
-            {
-                foreach (Parameter2 item in pxs)
-                {
-                    byte[] data = item.GetBytes();
-                    memory.Write(data, 0, data.Length);
-                }
-            }
-            return memory.ToArray();
+            return WriteFields(memory);
         }
 
         /// <summary>
@@ -115,19 +35,7 @@ namespace CONF
         /// </summary>
         public static topic Parse(byte[] data, ref int offset)
         {
-            topic item = Services.TemplateService.CreateTopicByType(data[offset++]);
-            if (item == null)
-            {
-                return null;
-            }
-            foreach (Parameter2 px in item.pxs)
-            {
-                if (!px.Parse(data, ref offset))
-                {
-                    return null;
-                }
-            }
-            return item;
+            return ParseFields(Services.TemplateService.CreateTopicByType(data[offset++]), data, ref offset);
         }
     }
 }
