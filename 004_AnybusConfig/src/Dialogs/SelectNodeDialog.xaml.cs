@@ -26,10 +26,7 @@ namespace AnybusConfig.Dialogs
 
         void OK_Click(object sender, RoutedEventArgs e)
         {
-            if (listBox.SelectedItem != null)
-            {
-                DialogResult = true;
-            }
+            DialogResult = true;
         }
     }
 }
