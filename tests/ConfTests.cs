@@ -100,12 +100,13 @@ namespace Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void DownloadBytesParseBackIntoAFreshTemplateDevice(bool withTopic)
+        public void DownloadBytesParseBackIntoATemplateDevice(bool withTopic)
         {
             var device = Filled(withTopic);
             var blocks = Download(device);
-            // Upload over serial parses into a clone of the open device.
-            var target = (Device)Template().Clone();
+            // Upload over serial parses into a clone of the open device; one without topics must
+            // lose the topics of the open device.
+            var target = (Device)(withTopic ? Template() : Filled(true)).Clone();
             int offset = 0;
             Assert.True(target.Parse(blocks[0], ref offset));
             for (int i = 0; i < target.Children.Count; i++)

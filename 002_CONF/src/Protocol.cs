@@ -347,6 +347,7 @@ namespace CONF
             else if (Kind == 6)
             {
                 byte topicRealSize = data[offset++];
+                topics = new ObservableCollection<topic>();
                 if (topicRealSize > 0)
                 {
                     List<topic> tmpList = new List<topic>();
