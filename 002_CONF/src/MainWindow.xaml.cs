@@ -708,12 +708,12 @@ namespace CONF
             else if (temp is Command)
             {
                 Command cmd = temp as Command;
-                // A pasted cmd is appended without a cmd-limit check and without raising
-                // SetChanged.
+                // A pasted cmd is appended without a cmd-limit check.
                 Command newCmd = cmd.Clone() as Command;
                 newCmd.Parent = cmd.Parent;
                 newCmd.MonitorParent = cmd.MonitorParent;
                 cmd.Parent.Commands.Add(newCmd);
+                newCmd.SetChanged(null);
             }
         }
 
@@ -747,6 +747,7 @@ namespace CONF
                 // and index + 1 in range.
                 node.Parent.nodes.RemoveAt(index);
                 node.Parent.nodes.Insert(index - 1, node);
+                node.SetChanged(null);
             }
             else if (treeView.SelectedItem is Command)
             {
@@ -754,6 +755,7 @@ namespace CONF
                 int index = cmd.Parent.Commands.IndexOf(cmd);
                 cmd.Parent.Commands.RemoveAt(index);
                 cmd.Parent.Commands.Insert(index - 1, cmd);
+                cmd.SetChanged(null);
             }
         }
         private void MoveDownCanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -782,6 +784,7 @@ namespace CONF
                     int index = node.Parent.nodes.IndexOf(node);
                     node.Parent.nodes.RemoveAt(index);
                     node.Parent.nodes.Insert(index + 1, node);
+                    node.SetChanged(null);
                 }
                 else if (treeView.SelectedItem is Command)
                 {
@@ -789,6 +792,7 @@ namespace CONF
                     int index = cmd.Parent.Commands.IndexOf(cmd);
                     cmd.Parent.Commands.RemoveAt(index);
                     cmd.Parent.Commands.Insert(index + 1, cmd);
+                    cmd.SetChanged(null);
                 }
             }
 

@@ -243,6 +243,11 @@ namespace CONF.Dialogs
 		/// </summary>
 		private void CheckConflict()
 		{
+			// Check boxes raise Checked while the list is first laid out, before Loaded builds the grids.
+			if (this.inputSource == null)
+			{
+				return;
+			}
 			var cur = this.Cursor;
 			this.Cursor = Cursors.Wait;
 			this.ClearState();
