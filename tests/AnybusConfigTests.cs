@@ -91,6 +91,8 @@ namespace Tests
             Assert.Equal(ComponentTypes.MasterSubNetwork, ComponentTypes.ABCCMSubNetwork);
             Assert.Equal(SubNetworkTypes.RS232, SubNetworkTypes.GenericDataSubNetwork);
             Assert.Equal(SubNetworkTypes.RS485, SubNetworkTypes.ABCCMSubNetwork);
+            // Master Mode (index 0) must pick SubNetworks[0], the master template.
+            Assert.Equal(0, (int)SubNetworkTypes.GenericDataSubNetwork);
             Assert.Equal(NodeTypes.ProcessData, NodeTypes.Fieldbus);
             Assert.Equal(NodeTypes.Default, NodeTypes.ProcessData);
         }

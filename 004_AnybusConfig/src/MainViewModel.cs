@@ -532,8 +532,8 @@ namespace AnybusConfig
                             for (int i = 0; i < net.Subnets.Count; i++)
                             {
                                 // The subnet type depends on the communicator's third parameter.
-                                // Index 0 means a generic data subnet, anything else an ABCC/M
-                                // subnet.
+                                // Index 0 (Master Mode) picks the master subnet template, anything
+                                // else the generic data subnet.
                                 var subNet = Predefined.CreateSubNetwork((com.Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork));
                                 byte[] subNetData = null;
                                 subNetData = UploadData(serial, net.Subnets[i].Address, net.Subnets[i].Size);

@@ -583,7 +583,7 @@ namespace AnybusConfig.Model
 
             outputAddress = root.CreateFrame((int)FrameTypes.WordConst);
             outputAddress.Parent = writeSingleCoil;
-            outputAddress.Parameters[0].Byte = 5;
+            outputAddress.Parameters[0].UInt16 = 5;
             outputAddress.Text = "Output Address";
             writeSingleCoil.Frames.Add(outputAddress);
 

@@ -86,13 +86,15 @@ namespace AnybusConfig.Model
 
     /// <summary>
     /// Positions in PredefineObjects.SubNetworks: 0 is the master subnet, 1 the generic data subnet.
+    /// Protocol Mode index 0 (Master Mode) and Physical Standard index 0 (RS232) pick position 0,
+    /// so Master Mode gives the master template.
     /// </summary>
     public enum SubNetworkTypes
     {
-        ABCCMSubNetwork = 0,
-        RS485 = 0,
-        GenericDataSubNetwork = 1,
-        RS232 = 1,
+        GenericDataSubNetwork = 0,
+        RS232 = 0,
+        ABCCMSubNetwork = 1,
+        RS485 = 1,
     }
 
     /// <summary>
