@@ -175,15 +175,15 @@ namespace DeviceStub
                     {
                         uint address = ToUInt32(request, 1);
                         int count = (request[5] << 8) | request[6];
-                        reply = new byte[7 + count];
+                        reply = new byte[7];
                         Array.Copy(request, reply, 7);
                         if (!Inside(address, count))
                         {
+                            // A refused read answers with the 7-byte header alone.
                             reply[0] |= 0x80;
                             return reply;
                         }
-                        Array.Copy(ReadMemory(address, count), 0, reply, 7, count);
-                        return reply;
+                        return reply.Concat(ReadMemory(address, count)).ToArray();
                     }
                 case 0x06: // TraceOn 06 FF 00 level, TraceOff 06 00 FF
                     if (request.Length == 4 && request[3] > MaxTraceLevel)

@@ -132,6 +132,8 @@ namespace Tests
             var closed = Assert.Throws<Exception>(() => Answering(0, 33, 7, 0x41).ReadInfo());
             Assert.Equal("remote peer has closed", closed.Message);
             Assert.Throws<Exception>(() => Answering(0, 8, 0x10, 0, 0, 0, 0, 0, 0, 0).UploadData(0, 0, 4));
+            var cutHeader = Assert.Throws<Exception>(() => Answering(0).UploadInfo());
+            Assert.Equal("remote peer has closed", cutHeader.Message);
         }
 
         [Fact]

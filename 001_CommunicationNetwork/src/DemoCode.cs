@@ -37,6 +37,7 @@ namespace Communication.Network
             retData = protocol.DownloadPortConfig(0x0FFFF, buffer);
             if (retData.State != 0 || retData.Value != true)
             {
+                tcpClient.Close();
                 throw new Exception("下载失败, 远端数据不正常");
             }
             for (int i = 0; i < 3; ++i)
@@ -46,6 +47,7 @@ namespace Communication.Network
                 retData = protocol.DownloadPortConfig((ushort)i, buffer1);
                 if (retData.State != 0 || retData.Value != true)
                 {
+                    tcpClient.Close();
                     throw new Exception("下载失败，远端数据不正确");
                 }
             }
@@ -53,8 +55,10 @@ namespace Communication.Network
             var ret = protocol.DownloadConfigEnd();
             if (ret.Value != true || ret.State != 0)
             {
+                tcpClient.Close();
                 throw new Exception("下载失败");
             }
+            tcpClient.Close();
             // demo end
         }
     }

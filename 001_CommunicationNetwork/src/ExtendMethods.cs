@@ -39,12 +39,11 @@ namespace Communication.Network
         }
 
         /// <summary>
-        /// Reverses the two bytes in place inside data before converting, so the source array is
-        /// changed and a second call on the same bytes reads them in the other order.
+        /// Reads the two bytes at start as big-endian from a copy, so data is left untouched.
         /// </summary>
         public static ushort ToUInt16(this byte[] data, int start)
         {
-            return BitConverter.ToUInt16(Endian(data, start, 2, false), start);
+            return BitConverter.ToUInt16(Endian(data.ToArray(start, 2), false), 0);
         }
         private static byte[] Endian(byte[] data, bool isLittleEndian)
         {

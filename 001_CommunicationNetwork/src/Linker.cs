@@ -180,7 +180,8 @@ namespace Communication.Network
             this.Write(new byte[] {0x04}.Concat(address.ToArray()).Concat(count.ToArray()));
             // A 7-byte echo header plus count data bytes; e.g. count 16 expects 23 bytes.
             var response = this.Read(7 + count);
-            if (response == null || response.Length != (count + 7))
+            // A failure reply (see below) holds the 7-byte header alone.
+            if (response == null || (response.Length != (count + 7) && !(response.Length == 7 && (response[0] & 0x80) == 0x80)))
             {
                 throw new System.Exception("unexpected response data");
             }
@@ -375,12 +376,16 @@ namespace Communication.Network
         {
             byte[] header = new byte[2];
             int offset = 0;
-            // If the first OnRead returns 0 the loop exits, so a closed peer yields an empty body
-            // here instead of an exception.
+            // A peer that closes before the whole header has come throws, as in the body loop below.
             do
             {
-                offset += OnRead(header, offset, 2 - offset);
-            } while (offset != 0 && offset < 2);
+                int r = OnRead(header, offset, 2 - offset);
+                if (r == 0)
+                {
+                    throw new System.Exception("remote peer has closed");
+                }
+                offset += r;
+            } while (offset < 2);
             // size and code
             var bodySize = header.ToUInt16(0);// 分开写是为了便于调试
             byte[] body = new byte[bodySize];
