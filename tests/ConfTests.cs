@@ -123,6 +123,15 @@ namespace Tests
         }
 
         [Fact]
+        public void CloneKeepsTheParameterDescription()
+        {
+            var device = Template();
+            device.Children[0]._interface.parameter.Description = "串口参数";
+            var clone = (Device)device.Clone();
+            Assert.Equal("串口参数", clone.Children[0]._interface.parameter.Description);
+        }
+
+        [Fact]
         public void PasswordIsStoredHashedAndValidated()
         {
             var device = Template();
@@ -195,15 +204,33 @@ namespace Tests
             Assert.False(Template().Children[0].Parse(data.Take(cut > 0 ? cut : data.Length + cut).ToArray(), ref offset));
         }
 
-        [Fact]
-        public void UnknownFunctionCodeIsRefused()
+        [Theory]
+        [InlineData(0, 3)]
+        [InlineData(1, 1)]
+        public void UnknownFunctionCodeIsRefused(int index, int skip)
         {
-            var port = Filled(true).Children[0];
+            var port = Filled(true).Children[index];
             var data = port.GetBytes();
-            // interface and protocol parameters, node count, station address, command count
-            data[port._interface.GetBytes().Length + port.protocol[0].parameter.GetBytes().Length + 3] = 0x63;
+            // interface and protocol parameters, then node count, station address, command count
+            // before a function code, or the topic count before a topic type
+            data[port._interface.GetBytes().Length + port.protocol[0].parameter.GetBytes().Length + skip] = 0x63;
             int offset = 0;
-            Assert.False(Template().Children[0].Parse(data, ref offset));
+            Assert.False(Template().Children[index].Parse(data, ref offset));
+        }
+
+        [Fact]
+        public void TemplateWithAFrameSectionParses()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, File.ReadAllText(TemplatePath) + "\n[frame]\ntype=1\n");
+            try
+            {
+                Assert.Equal(2, new ParseHelper().Parse(path).Children.Count);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]
@@ -219,6 +246,14 @@ namespace Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void NotifiableValueTakesItsFirstReference()
+        {
+            var value = new NotifiableValue<string>();
+            value.Value = "a";
+            Assert.Equal("a", value.Value);
         }
     }
 }

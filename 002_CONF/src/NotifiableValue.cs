@@ -27,9 +27,7 @@ namespace CONF
             get { return t_Value; }
             set
             {
-                // For a reference type T, this throws NullReferenceException while the current
-                // value is still null.
-                if (!t_Value.Equals(value))
+                if (!Equals(t_Value, value))
                 {
                     t_Value = value;
                     this.RaisePropertyChanged("Value");

@@ -84,6 +84,7 @@ namespace CONF
         {
             Parameter parameter = new Parameter();
             parameter.index = this.index;
+            parameter.Description = this.Description;
             parameter.DataFields = new ObservableCollection<Parameter2>();
             if (this.DataFields != null)
             {

@@ -39,6 +39,11 @@ namespace CONF
                 ret.Add("cmd", new Dictionary<int, Dictionary<string, string>>());
                 ret.Add("description", new Dictionary<int, Dictionary<string, string>>());
                 ret.Add("topic", new Dictionary<int, Dictionary<string, string>>());
+                ret.Add("rr", new Dictionary<int, Dictionary<string, string>>());
+                ret.Add("req", new Dictionary<int, Dictionary<string, string>>());
+                ret.Add("rsp", new Dictionary<int, Dictionary<string, string>>());
+                ret.Add("pc", new Dictionary<int, Dictionary<string, string>>());
+                ret.Add("frame", new Dictionary<int, Dictionary<string, string>>());
                 // Only the "base" and "node" sections are added to the result when their header is
                 // read, always under index 0. A second "[node]" or "[base]" throws on the
                 // duplicate key 0.
@@ -53,10 +58,11 @@ namespace CONF
                         line = line.Substring(0, commentIndex);
                     if (!string.IsNullOrEmpty(line))
                     {
-                        // Matches the text between the first '[' and the last ']' on the line, so
-                        // "[port]" gives "port". A header line with no text after its ']' other
-                        // than spaces still counts as a header.
-                        var m = Regex.Match(line, "(?<=\\[).*(?=\\])");
+                        // Matches the text between a '[' that opens the line and the last ']' on
+                        // it, so "[port]" gives "port" and a value holding "[...]" stays a value.
+                        // A header line with no text after its ']' other than spaces still
+                        // counts as a header.
+                        var m = Regex.Match(line, "(?<=^\\s*\\[).*(?=\\])");
                         if (m.Success)
                         {
                             currentKey = m.Value;
@@ -394,9 +400,7 @@ namespace CONF
                     }
                     else if (key.Contains("parameter"))
                     {
-                        // This value is not trimmed of quotes, unlike the others, so a quoted
-                        // index fails to convert.
-                        var i = Convert.ToInt32(d[key]);
+                        var i = Convert.ToInt32(d[key].Trim().Trim('"'));
                         var p = ParseParameter(dic, i);
                         if (p != null)
                             interf.parameter = (Parameter)p.Clone();

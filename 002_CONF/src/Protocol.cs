@@ -354,6 +354,10 @@ namespace CONF
                     for (int i = 0; i < topicRealSize; i++)
                     {
                         topic item = topic.Parse(data, ref offset);
+                        if (item == null)
+                        {
+                            return false;
+                        }
                         item.Parent = this;
                         item.MonitorParent = this;
                         tmpList.Add(item);

@@ -141,6 +141,7 @@ namespace CONF
         {
             Node newnode = new Node();
             newnode.NodeName = NodeName;
+            newnode.Description = Description;
             if(DataFields != null)
             {
                 newnode.DataFields = new ObservableCollection<Parameter2>();
