@@ -880,9 +880,10 @@ namespace CONF
                             {
 
                                 #region Tcp下载程序
+                                System.Net.Sockets.TcpClient client = null;
                                 try
                                 {
-                                    System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient();
+                                    client = new System.Net.Sockets.TcpClient();
                                     // The gateway is reached on TCP port 9527 at the configured
                                     // IP. IPAddress.Parse throws on a malformed IP, and the catch
                                     // below reports that as a message.
@@ -984,6 +985,7 @@ namespace CONF
                                 {
                                     MessageBox.Show(ex.Message);
                                 }
+                                client?.Close();
                                 #endregion
                                 // The progress dialog stays up for at least 1.5 seconds after a
                                 // result, so it does not just flash.
@@ -1140,9 +1142,10 @@ namespace CONF
                             Task task = new Task(() =>
                             {
                                 #region TCP上传配置
+                                System.Net.Sockets.TcpClient client = null;
                                 try
                                 {
-                                    System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient();
+                                    client = new System.Net.Sockets.TcpClient();
                                     client.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(IP), 9527));
                                     TcpLinker linker = new Communication.Network.TcpLinker { Client = client };
 
@@ -1284,6 +1287,7 @@ namespace CONF
                                 {
                                     MessageBox.Show(ex.Message);
                                 }
+                                client?.Close();
                                 #endregion
                                 Thread.Sleep(1500); //防止闪烁
                                 this.Dispatcher.Invoke(new Action(() =>
@@ -1739,8 +1743,8 @@ namespace CONF
                             }
                             dic.Add(cell.StringCellValue, cellindex++);
                         }
-                        // The Port and 功能码 columns are required. Without them, the loop below does
-                        // one pass and then stops at its while check.
+                        // The Port and 功能码 columns are required. Without them, the loop below stops
+                        // before it processes a row.
                         if (!dic.ContainsKey("Port"))
                         {
                             finish = true;
@@ -1756,7 +1760,7 @@ namespace CONF
                         do
                         {
                             row = sheet0.GetRow(rowindex++);
-                            if (row == null)
+                            if (finish || row == null)
                             {
                                 break;
                             }
@@ -1979,6 +1983,10 @@ namespace CONF
                     catch (Exception ex)
                     {
                         MessageBox.Show(ex.Message);
+                    }
+                    finally
+                    {
+                        fs.Close();
                     }
                 }
             }

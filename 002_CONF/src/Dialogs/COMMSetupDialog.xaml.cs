@@ -51,9 +51,7 @@ namespace CONF.Dialogs
 				selectedPort = value;
 				if (this.IsLoaded)
 				{
-					// Selects the port name held by COMMOperationService, not the one of the value
-					// just assigned.
-					this.comList.SelectedItem = Services.COMMOperationService.SerialPort.PortName;
+					this.comList.SelectedItem = value?.PortName;
 				}
 			}
 		}
@@ -155,7 +153,6 @@ namespace CONF.Dialogs
 					{
 						errorMsg.Text = "IP地址输入不合法";
 						error = true;
-						return;
 					};
 				}
 
@@ -186,9 +183,9 @@ namespace CONF.Dialogs
 		{
 			if (this.IsLoaded && !IsSerialPort)
 			{
-				// Called with a null sender, the check returns straight away, so opening the
-				// network tab changes nothing.
-				this.TextBoxIP_TextChanged(null, null);
+				// The loaded window as sender lets the check run on the current address, so the OK
+				// button follows it from the start.
+				this.TextBoxIP_TextChanged(this, null);
 				tabItemTCP.IsSelected = true;
 			}
 		}

@@ -63,8 +63,9 @@ namespace CONF.Dialogs
 				}
 
 			}
-			catch
+			catch (Exception ex)
 			{
+				MessageBox.Show(ex.Message);
 				return;
 			}
 
@@ -78,10 +79,11 @@ namespace CONF.Dialogs
 				while (startIndex < data.Length)
 				{
 					var sendData = GetPackage(data, ref startIndex, offset);
-					// Stops the whole download on the first packet without a proper reply, leaving
-					// the port open.
+					// Stops the whole download on the first packet without a proper reply, closing
+					// the port.
 					if (!SendingData(sendData, 0, sendData.Length))
 					{
+						serialPort.Close();
 						return;
 					}
 				}
@@ -98,6 +100,7 @@ namespace CONF.Dialogs
 							var sendData = GetPackage(data1, ref startIndex, offset);
 							if (!SendingData(sendData, 0, sendData.Length))
 							{
+								serialPort.Close();
 								return;
 							}
 						}
@@ -153,9 +156,10 @@ namespace CONF.Dialogs
 			{
 				serialPort = SerialPortService.InitSerialPort(comPortName);
 			}
-			// Builds a new port when a different name is picked; the old one is not closed here.
+			// Builds a new port when a different name is picked; the old one is released first.
 			if (serialPort.PortName != comPortName)
 			{
+				serialPort.Dispose();
 				serialPort = SerialPortService.InitSerialPort(comPortName);
 			}
 		}

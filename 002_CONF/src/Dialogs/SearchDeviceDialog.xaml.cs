@@ -36,7 +36,7 @@ namespace CONF.Dialogs
         //当前被搜索到的设备
         private void DoubleClick(object sender, MouseButtonEventArgs e)
         {
-            IP = (listView.SelectedItem as SearchingDevice).IP;
+            IP = ((sender as ListViewItem).Content as SearchingDevice).IP;
             this.DialogResult = true;
             this.Close();
         }
@@ -55,7 +55,7 @@ namespace CONF.Dialogs
             //获取本机所有的IP地址
             Task t = new Task(() =>
             {
-                List<string> ips = null;
+                List<string> ips = new List<string>();
                 try
                 {
                     ips = GetLocalIPs();
@@ -63,7 +63,7 @@ namespace CONF.Dialogs
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Error: " + ex.Message);
+                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(this, "Error: " + ex.Message)));
                 }
                 //清空壳列表
                 this.Dispatcher.Invoke(
@@ -122,6 +122,7 @@ namespace CONF.Dialogs
             }
             catch
             {
+                udpc.Close();
                 return null;
             }
 

@@ -7,6 +7,7 @@ namespace CONF.Services
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows;
+    using System.Windows.Threading;
     using TransmitBase;
 
     /// <summary>
@@ -95,7 +96,15 @@ namespace CONF.Services
                     baseAddress = device.BaseAddress;
                     // The device block goes first, at the device's own base address, before any
                     // port block.
-                    success = SerialPortHelper.DownloadProgram(serialPort, data, baseAddress, 300);
+                    try
+                    {
+                        success = SerialPortHelper.DownloadProgram(serialPort, data, baseAddress, 300);
+                    }
+                    catch
+                    {
+                        ErrMsg = "下载失败";
+                        success = false;
+                    }
                 }
                 if (success)
                 {
@@ -222,9 +231,9 @@ namespace CONF.Services
                         try
                         {
                             success = true;
-                            // The address stays at baseAddress for every chunk, while the data is
-                            // placed at offset start in dest.
-                            sourceArray = SerialPortHelper.Read(serialPort, baseAddress, count, 300);
+                            // The address advances with start, and the data is placed at offset
+                            // start in dest.
+                            sourceArray = SerialPortHelper.Read(serialPort, (uint) (start + baseAddress), count, 300);
                             if (sourceArray == null)
                             {
                                 success = false;
@@ -284,7 +293,7 @@ namespace CONF.Services
                                 try
                                 {
                                     success = true;
-                                    // Unlike the device loop, the port address advances with the
+                                    // As in the device loop, the port address advances with the
                                     // offset.
                                     portData = SerialPortHelper.Read(serialPort, (uint) (offset + baseAddress), portCount, 300);
                                 }
@@ -298,7 +307,7 @@ namespace CONF.Services
                                     ErrMsg = portException.Message;
                                     success = false;
                                 }
-                                if (success)
+                                if (success && (portData != null))
                                 {
                                     Array.Copy(portData, 0, dest, offset, portData.Length);
                                     index = offset + portData.Length;
@@ -310,9 +319,6 @@ namespace CONF.Services
                                     break;
                                 }
                             }
-                            // Always advances by the requested count, overriding the advance by
-                            // the returned length above.
-                            index = offset + portCount;
                         }
                         if (success)
                         {
@@ -322,6 +328,10 @@ namespace CONF.Services
                                 success = false;
                                 break;
                             }
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
                 }
@@ -375,8 +385,8 @@ namespace CONF.Services
         }
 
         /// <summary>
-        /// Hides the shared dialog synchronously and then posts the message; a timeout of -1 is
-        /// passed to DisplayInformation.
+        /// Hides the shared dialog synchronously, after a show still queued by TransmitStart, and
+        /// then posts the message; a timeout of -1 is passed to DisplayInformation.
         /// </summary>
         private static void TransmitEnd(bool success, string msg)
         {
@@ -384,7 +394,7 @@ namespace CONF.Services
             {
                 dlg.Dispatcher.Invoke(new Action(delegate {
                     dlg.Hide();
-                }), new object[0]);
+                }), DispatcherPriority.Normal, new object[0]);
             }
             InformationSever.DisplayMessage(msg, -1, !success);
         }
