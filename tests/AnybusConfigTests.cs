@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using AnybusConfig;
 using AnybusConfig.Model;
 using Xunit;
@@ -10,7 +11,7 @@ namespace Tests
     // Only code that loads without WPF: MainViewModel's enable rules (its command bodies name
     // Application or a dialog, so they cannot be JIT-compiled here) and the binary helpers under
     // the .abcdata and download layout. Setting a parameter value raises DataChangeService (WPF),
-    // so parameters here keep their default values.
+    // so parameters here keep their default values or get one in the backing field.
     public class AnybusConfigViewModelTests
     {
         [Theory]
@@ -104,6 +105,35 @@ namespace Tests
             new Parameter { Type = ParameterTypes.IPAddress }.SaveToStream(mem);
             Assert.Equal(((int)ParameterTypes.IPAddress).ToArray().Concat(new byte[4]), mem.ToArray());
             Assert.Throws<NotSupportedException>(() => new Parameter { Type = (ParameterTypes)99 }.SaveToStream(new MemoryStream()));
+        }
+
+        static Parameter WithField(ParameterTypes type, string field, string value)
+        {
+            var para = new Parameter { Type = type };
+            typeof(Parameter).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(para, value);
+            return para;
+        }
+
+        [Fact]
+        public void ShortIPv4IsSavedAsItsValueAndIPv6AsZero()
+        {
+            var mem = new MemoryStream();
+            WithField(ParameterTypes.IPAddress, "ip", "10.1").SaveToStream(mem);
+            WithField(ParameterTypes.IPAddress, "ip", "::1").SaveToStream(mem);
+            Assert.Equal(0x0A000001u, mem.ToArray().ToUInt32(4));
+            Assert.Equal(0u, mem.ToArray().ToUInt32(12));
+        }
+
+        // Loading the value the parameter already holds raises no DataChangeService.
+        [Fact]
+        public void NonAsciiStringLoadsBackUnchanged()
+        {
+            var para = WithField(ParameterTypes.String, "_string", "Gerät");
+            var mem = new MemoryStream();
+            para.SaveToStream(mem);
+            int pos = 0;
+            para.LoadFromData(mem.ToArray(), ref pos);
+            Assert.Equal("Gerät", para.String);
         }
 
         [Fact]

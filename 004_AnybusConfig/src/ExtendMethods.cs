@@ -50,8 +50,8 @@ namespace AnybusConfig
                 case ParameterTypes.IPAddress:
                     {
                         string buf = "0.0.0.0";
-                        if (IPAddress.TryParse(para.IP, out IPAddress ip))
-                            buf = para.IP;
+                        if (IPAddress.TryParse(para.IP, out IPAddress ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                            buf = ip.ToString();
 
                         uint value = buf.ToIPValue();
                         stream.Write(value.ToArray(), 0, value.Sizeof());
@@ -206,9 +206,7 @@ namespace AnybusConfig
                 case ParameterTypes.String:
                     {
                         byte size = data[index++];
-                        // Saving writes UTF-8 but loading reads ASCII, so only ASCII text survives
-                        // a round trip unchanged.
-                        para.String = Encoding.ASCII.GetString(data, index, size);
+                        para.String = Encoding.UTF8.GetString(data, index, size);
                         index += size;
                     }
                     break;
@@ -459,9 +457,7 @@ namespace AnybusConfig
             }
             else if(type == ComponentTypes.Communicator)
             {
-                // Every component type is built with CreateFieldBus, so its parameter list decides
-                // how many parameters are read.
-                component = PredefineObjects.Predefined.CreateFieldBus();
+                component = PredefineObjects.Predefined.CreateCommunicator();
                 foreach(var para in component.Parameters)
                 {
                     para.LoadFromData(data, ref index);
@@ -469,7 +465,7 @@ namespace AnybusConfig
             }
             else if(type == ComponentTypes.ProcessDataSubNetwork)
             {
-                component = PredefineObjects.Predefined.CreateFieldBus();
+                component = PredefineObjects.Predefined.CreateSubNetwork(SubNetworkTypes.GenericDataSubNetwork);
 
                 foreach(var para in component.Parameters)
                 {
@@ -486,7 +482,7 @@ namespace AnybusConfig
             }
             else if(type == ComponentTypes.GenericDataSubNetwork)
             {
-                component = PredefineObjects.Predefined.CreateFieldBus();
+                component = PredefineObjects.Predefined.CreateSubNetwork(SubNetworkTypes.ABCCMSubNetwork);
 
                 foreach (var para in component.Parameters)
                 {
@@ -597,9 +593,8 @@ namespace AnybusConfig
             // count read above is not used to drive this loop.
             for(int i = 0; i < com.Device.Subnets.Count; i++)
             {
-                // Reads the first parameter of the fourth component; this needs at least four
-                // components already in the list, or the indexer throws.
-                var subnet = PredefineObjects.Predefined.CreateSubNetwork((SubNetworkTypes)(root.Components[3].Parameters[0].Index == 0 ? 0 : 1));
+                // The communicator's Protocol Mode picks the subnet template, as on upload.
+                var subnet = PredefineObjects.Predefined.CreateSubNetwork((SubNetworkTypes)(root.Components[1].Parameters[2].Index == 0 ? 0 : 1));
                 subnet.LoadComponentFromData(data, ref index);
                 subnet.Parent = root;
                 root.Components.Add(subnet);

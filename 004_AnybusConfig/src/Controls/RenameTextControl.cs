@@ -6,7 +6,7 @@ namespace AnybusConfig.Controls
 {
     public class RenameTextControl : Control
     {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(RenameTextControl), new PropertyMetadata(string.Empty));
+        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(RenameTextControl), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         private TextBox editor;
 
         public string Text
@@ -48,8 +48,10 @@ namespace AnybusConfig.Controls
             {
                 if (editor != null)
                 {
-                    // Enter is consumed here, so the editor never receives it, and this branch
-                    // never writes the editor's text to Text.
+                    // Enter is consumed here, so the editor never receives it; the typed name is
+                    // taken here as on LostFocus.
+                    if (!string.IsNullOrEmpty(editor.Text) && editor.Text != Text)
+                        Text = editor.Text;
                     editor.Visibility = Visibility.Collapsed;
                 }
                 e.Handled = true;

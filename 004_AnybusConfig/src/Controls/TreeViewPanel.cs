@@ -47,14 +47,14 @@ namespace AnybusConfig.Controls
         protected override Size ArrangeOverride(Size finalSize)
         {
             Size resultSize = new Size();
+            minHeight = Double.MaxValue;
             foreach (TreeViewItem item in this.Children)
             {
                 item.Arrange(new Rect(new Point(LineWidth, resultSize.Height), item.DesiredSize));
                 if (resultSize.Width < item.DesiredSize.Width+LineWidth)
                     resultSize.Width = item.DesiredSize.Width+ LineWidth;
                 resultSize.Height += item.RenderSize.Height;
-                // minHeight is a field and is never reset, so it only shrinks over the panel's
-                // lifetime. It tracks the smallest item or header height seen so far.
+                // minHeight tracks the smallest item or header height of this pass.
                 if (minHeight > item.RenderSize.Height)
                     minHeight = item.RenderSize.Height;
                 if(item.Header is System.Windows.FrameworkElement)
@@ -94,15 +94,14 @@ namespace AnybusConfig.Controls
         {
             base.OnRender(dc);
             // Example: RenderSize 100, last item 30, minHeight 20 gives 100 - 30 + 10 = 80, so the
-            // line ends halfway down the last header. With no children the result is still
-            // Double.MaxValue / 2 plus the full height.
+            // line ends halfway down the last header. With no children no line is drawn.
             var height = RenderSize.Height - lastItemHeight + minHeight / 2;
             var width = LineWidth + LindPanding;
             // A negative LindPanding can push the x position left of the panel, so it is clamped
             // at 0.
             if(width<0)
                 width=0;
-            if (height > 0)
+            if (height > 0 && Children.Count > 0)
                 dc.DrawLine(new Pen(Brushes.Black, 1), new Point(width, 0), new Point(width, height));
         }
     }

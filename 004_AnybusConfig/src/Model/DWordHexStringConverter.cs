@@ -28,6 +28,12 @@ namespace AnybusConfig.Model
                         return result;
                     }
 
+                case uint uival:
+                    {
+                        var result = string.Format("0x{0:X8}", uival);
+                        return result;
+                    }
+
                 case short sval:
                     {
                         // A short is sign-extended, so -1 shows as "0xFFFFFFFF".

@@ -315,7 +315,7 @@ namespace AnybusConfig.Model
                     string ipstr = iptextBox.Text;
                     // IPAddress.TryParse also accepts short forms such as "10.1", so the regex
                     // additionally requires four dotted groups of decimal digits.
-                    if (IPAddress.TryParse(ipstr, out IPAddress _) && Regex.IsMatch(ipstr, @"(\d{1,3}\.){3}\d{1,3}"))
+                    if (IPAddress.TryParse(ipstr, out IPAddress _) && Regex.IsMatch(ipstr, @"^(\d{1,3}\.){3}\d{1,3}$"))
                     {
                         iptextBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                     }

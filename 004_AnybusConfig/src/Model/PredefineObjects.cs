@@ -1541,9 +1541,7 @@ namespace AnybusConfig.Model
             qtyOfInputAddr.Parent = query;
             query.Frames.Add(qtyOfInputAddr);
 
-            // Byte Count here is a word frame, unlike the byte frame used in the Write Multiple
-            // Coils group.
-            byteCount = root.CreateFrame(FrameTypes.WordConst);
+            byteCount = root.CreateFrame(FrameTypes.ByteConst);
             byteCount.Text = "Byte Count";
             byteCount.Description = "Byte Count";
             byteCount.Parent = query;
