@@ -265,6 +265,10 @@ namespace AnybusConfig
         /// </summary>
         public void OpenProject(object para = null)
         {
+            if (OkToClose() != true)
+            {
+                return;
+            }
             string opt = "Open project";
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog { Title = Application.Current.TryFindResource(opt) as string ?? opt, Filter = "*.abcprj|*.abcprj" };
             bool? r = dlg.ShowDialog();
@@ -348,31 +352,38 @@ namespace AnybusConfig
 
         /// <summary>
         /// Asks for a path only when the project has never been saved. After that it overwrites
-        /// ProjectPath. Write errors are not caught here.
+        /// ProjectPath. A write error is shown and leaves the project modified.
         /// </summary>
         public void SaveProject(object para = null)
         {
-            if (string.IsNullOrEmpty(ProjectPath))
+            try
             {
-                var opt = LangText("Save project");
-                Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog { Title = opt, Filter = "*.abcprj|*.abcprj" };
-                bool? r = dlg.ShowDialog();
-                if (r == true)
+                if (string.IsNullOrEmpty(ProjectPath))
+                {
+                    var opt = LangText("Save project");
+                    Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog { Title = opt, Filter = "*.abcprj|*.abcprj" };
+                    bool? r = dlg.ShowDialog();
+                    if (r == true)
+                    {
+                        string json = JsonConvert.SerializeObject(Root, Newtonsoft.Json.Formatting.Indented);
+                        System.IO.File.WriteAllText(dlg.FileName, json);
+                        ProjectPath = dlg.FileName;
+                        DataChanged = false;
+                        Root.Text = System.IO.Path.GetFileNameWithoutExtension(ProjectPath);
+                        UpdateCommands();
+                    }
+                }
+                else
                 {
                     string json = JsonConvert.SerializeObject(Root, Newtonsoft.Json.Formatting.Indented);
-                    System.IO.File.WriteAllText(dlg.FileName, json);
-                    ProjectPath = dlg.FileName;
+                    System.IO.File.WriteAllText(ProjectPath, json);
                     DataChanged = false;
-                    Root.Text = System.IO.Path.GetFileNameWithoutExtension(ProjectPath);
                     UpdateCommands();
                 }
             }
-            else
+            catch (Exception ex)
             {
-                string json = JsonConvert.SerializeObject(Root, Newtonsoft.Json.Formatting.Indented);
-                System.IO.File.WriteAllText(ProjectPath, json);
-                DataChanged = false;
-                UpdateCommands();
+                MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Error"), LangText("OK"), LangText("Cancel"));
             }
         }
         /// <summary>
@@ -401,9 +412,9 @@ namespace AnybusConfig
                     DataChanged = false;
                     UpdateCommands();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Error"), LangText("OK"), LangText("Cancel"));
                 }
             }
         }
@@ -429,6 +440,10 @@ namespace AnybusConfig
         /// </summary>
         public void CONFUpload(object para = null)
         {
+            if (OkToClose() != true)
+            {
+                return;
+            }
             if (IsCOM == true)
             {
                 string cmd = ComName;
@@ -554,10 +569,18 @@ namespace AnybusConfig
                             return;
                         }
                         serial?.Close();
-                        Root = projecct;
+                        Application.Current.Dispatcher.Invoke(() => SetLoadedProject(projecct));
                     }
 
-                    UploadFromSerial();
+                    try
+                    {
+                        UploadFromSerial();
+                    }
+                    catch (Exception ex)
+                    {
+                        errMsg = ex.Message;
+                        serial?.Close();
+                    }
                     // The status text stays on screen for 1.5 s and then clears, whatever the
                     // result.
                     if (!string.IsNullOrEmpty(errMsg))
@@ -609,6 +632,7 @@ namespace AnybusConfig
                         catch
                         {
                             errMsg = string.Format(LangText("Connect {0} failed") ?? "", ip);
+                            tcp.Close();
                             return;
                         }
 
@@ -716,6 +740,10 @@ namespace AnybusConfig
                                 subNet.Parent = projecct;
                                 projecct.Components.Add(subNet);
                             }
+                            if (error)
+                            {
+                                return;
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -726,7 +754,7 @@ namespace AnybusConfig
                             });
                             return;
                         }
-                        Root = projecct;
+                        Application.Current.Dispatcher.Invoke(() => SetLoadedProject(projecct));
                     }
 
                     try
@@ -738,6 +766,7 @@ namespace AnybusConfig
                     {
                         errMsg = LangText("Communication error");
                     }
+                    linker.Client?.Close();
                     if (!string.IsNullOrEmpty(errMsg))
                     {
                         Message = string.Format(string.Format(LangText("Data transmission error: {0}"), errMsg));
@@ -971,16 +1000,26 @@ namespace AnybusConfig
                 catch (Exception)
                 {
                     MessageDialog.ShowOC(Application.Current.MainWindow, LangText("Configure IP first, try again please"), LangText("Error"), LangText("OK"), LangText("Cancel"));
+                    tcp.Close();
                     return;
                 }
 
                 tcp.Client.ReceiveTimeout = 5000;
                 TcpLinker linker = new TcpLinker() { Client = tcp };
                 // The status check runs on the calling thread before the background task starts.
-                // It can block for up to the 5 s receive timeout.
-                if (linker.RequestDevStatus().Value != 1)
+                // It can block for up to the 5 s receive timeout; no reply counts as a status error.
+                int status = 0;
+                try
+                {
+                    status = linker.RequestDevStatus().Value;
+                }
+                catch (Exception)
+                {
+                }
+                if (status != 1)
                 {
                     MessageDialog.ShowOC(Application.Current.MainWindow, LangText("Device status error, try again please"), LangText("Error"), LangText("OK"), LangText("Cancel"));
+                    tcp.Close();
                     return;
                 }
                 ProgressEnabled = true;
@@ -1032,7 +1071,7 @@ namespace AnybusConfig
 
                         try
                         {
-                            for (int i = 0; i < dev.Subnets.Count; i++)
+                            for (int i = 0; i < dev.Subnets.Count && !error; i++)
                             {
                                 int index = -1;
                                 foreach (var cm in root.Components)
@@ -1089,6 +1128,7 @@ namespace AnybusConfig
                         errMsg = LangText("Communication error");
                         error = true;
                     }
+                    tcp.Close();
                     if (error)
                     {
                         Task.Run(async () =>
@@ -1242,7 +1282,14 @@ namespace AnybusConfig
                 }
 
                 byte[] data = mem.ToArray();
-                System.IO.File.WriteAllBytes(dlg.FileName, data);
+                try
+                {
+                    System.IO.File.WriteAllBytes(dlg.FileName, data);
+                }
+                catch (Exception ex)
+                {
+                    MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Error"), LangText("OK"), LangText("Cancel"));
+                }
             }
         }
 
@@ -1296,62 +1343,85 @@ namespace AnybusConfig
         }
 
         /// <summary>
-        /// Reads a file written by SaveDataToLocal back into a new project. Nothing is caught, so a
-        /// short or malformed file raises an error. The number of subnets read comes from the
-        /// fieldbus data in the file.
+        /// Reads a file written by SaveDataToLocal back into a new project, after OkToClose allows
+        /// it. A short or malformed file is shown as an error and the open project is kept. The
+        /// number of subnets read comes from the fieldbus data in the file.
         /// </summary>
         public void LoadDataFromLocal(object para = null)
         {
+            if (OkToClose() != true)
+            {
+                return;
+            }
             var opt = LangText("Local data");
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog { Title = opt, Filter = "*.abcdata|*.abcdata" };
             bool? r = dlg.ShowDialog();
             if (r == true)
             {
-                byte[] allData = System.IO.File.ReadAllBytes(dlg.FileName);
-                int pos = 0;
-                var dev = Root.Components[0].Device;
-                var projecct = new Root() { Text = LangText("Uploaded Project") };
-                uint vendorId = allData.ToUInt32(pos);
-                pos += sizeof(uint);
-                uint devID = allData.ToUInt32(pos);
-                pos += sizeof(uint);
-                uint noUse = allData.ToUInt32(pos);
-                pos += sizeof(uint);
-                // 编程时间
-                uint count = allData.ToUInt32(pos);
-                DateTime dt = new DateTime(2000, 1, 1).AddSeconds(count);
-                pos += sizeof(uint);
-                // 密码
-                byte[] password = allData.ToArray(pos, 16);
-                pos += 16;
-                allData.ToVendorName(ref pos);
-                allData.ToDevName(ref pos);
-                allData.ToUserName(ref pos);
-                // Skips any padding after the header and goes straight to the communicator at 512.
-                pos = 512;
-
-                var com = Predefined.CreateCommunicator();
-                com.LoadComponentFromData(allData, ref pos);
-                var pnio = Predefined.CreateFieldBus();
-                pnio.LoadComponentFromData(allData, ref pos);
-                pnio.Parent = projecct;
-                projecct.Components.Add(pnio);
-                com.Parent = projecct;
-                projecct.Components.Add(com);
-                for (int i = 0; i < pnio.Device.Subnets.Count; i++)
+                try
                 {
-                    var subNet = Predefined.CreateSubNetwork((com.Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork));
-                    subNet.LoadComponentFromData(allData, ref pos);
-                    subNet.Parent = projecct;
-                    projecct.Components.Add(subNet);
-                }
+                    byte[] allData = System.IO.File.ReadAllBytes(dlg.FileName);
+                    int pos = 0;
+                    var dev = Root.Components[0].Device;
+                    var projecct = new Root() { Text = LangText("Uploaded Project") };
+                    uint vendorId = allData.ToUInt32(pos);
+                    pos += sizeof(uint);
+                    uint devID = allData.ToUInt32(pos);
+                    pos += sizeof(uint);
+                    uint noUse = allData.ToUInt32(pos);
+                    pos += sizeof(uint);
+                    // 编程时间
+                    uint count = allData.ToUInt32(pos);
+                    DateTime dt = new DateTime(2000, 1, 1).AddSeconds(count);
+                    pos += sizeof(uint);
+                    // 密码
+                    byte[] password = allData.ToArray(pos, 16);
+                    pos += 16;
+                    allData.ToVendorName(ref pos);
+                    allData.ToDevName(ref pos);
+                    allData.ToUserName(ref pos);
+                    // Skips any padding after the header and goes straight to the communicator at 512.
+                    pos = 512;
 
-                Root = projecct;
+                    var com = Predefined.CreateCommunicator();
+                    com.LoadComponentFromData(allData, ref pos);
+                    var pnio = Predefined.CreateFieldBus();
+                    pnio.LoadComponentFromData(allData, ref pos);
+                    pnio.Parent = projecct;
+                    projecct.Components.Add(pnio);
+                    com.Parent = projecct;
+                    projecct.Components.Add(com);
+                    for (int i = 0; i < pnio.Device.Subnets.Count; i++)
+                    {
+                        var subNet = Predefined.CreateSubNetwork((com.Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork));
+                        subNet.LoadComponentFromData(allData, ref pos);
+                        subNet.Parent = projecct;
+                        projecct.Components.Add(subNet);
+                    }
+
+                    SetLoadedProject(projecct);
+                }
+                catch (Exception ex)
+                {
+                    MessageDialog.ShowOC(Application.Current.MainWindow, ex.Message, LangText("Error"), LangText("OK"), LangText("Cancel"));
+                }
             }
         }
         public bool CanLoadDataFromLocal(object para = null)
         {
             return Root != null;
+        }
+
+        /// <summary>
+        /// Puts a loaded or uploaded project in place of the open one, unsaved and unmodified as
+        /// NewProject leaves a new one. Runs on the UI thread.
+        /// </summary>
+        void SetLoadedProject(Root project)
+        {
+            Root = project;
+            ProjectPath = string.Empty;
+            DataChanged = false;
+            UpdateCommands();
         }
 
         string comName;
