@@ -34,7 +34,7 @@ namespace Communication.Network
             // demo code 
             byte[] buffer = new byte[1048576];
             // Port index 0xFFFF is sent first with its own buffer, before the numbered ports.
-            retData = protocol.DownloadPortConfig(0x0FFFF, buffer);
+            retData = protocol.DownloadPortConfig(0xFFFF, buffer);
             if (retData.State != 0 || retData.Value != true)
             {
                 tcpClient.Close();

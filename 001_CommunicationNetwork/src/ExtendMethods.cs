@@ -51,12 +51,12 @@ namespace Communication.Network
             // isLittleEndian 参数的值true 为小段 false 为大段
             return Endian(data, 0, data.Length, isLittleEndian);
         }
-        private static byte[] Endian(byte[] data, int start, int cout, bool isLittleEndian)
+        private static byte[] Endian(byte[] data, int start, int count, bool isLittleEndian)
         {
             if (BitConverter.IsLittleEndian != isLittleEndian)
             {
                 // Reverses the caller's array in place; the same array is returned.
-                Array.Reverse(data, start, cout);
+                Array.Reverse(data, start, count);
             }
             return data;
         }

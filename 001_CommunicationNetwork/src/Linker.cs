@@ -288,7 +288,7 @@ namespace Communication.Network
             }
             if ((response[0] & 0x80) == 0x80)
             {
-                return new Result<List<UploadInfo>>((List<UploadInfo>) null) {State = 1};
+                return new Result<List<UploadInfo>>(null) {State = 1};
             }
             List<UploadInfo> result = new List<UploadInfo>();
             var index = 1;
@@ -298,9 +298,9 @@ namespace Communication.Network
             index += 2;
             // Rejects a reply too short for the stated count; e.g. count 3 needs at least 3 + 12 =
             // 15 bytes.
-            if (index + ((int) size)*4> response.Length)
+            if (index + size*4> response.Length)
             {
-                return new Result<List<UploadInfo>>((List<UploadInfo>) null) {State = 1}; 
+                return new Result<List<UploadInfo>>(null) {State = 1}; 
             }
             // Entries are parsed until the reply ends, not just up to count, so extra trailing
             // entries are kept.
@@ -322,8 +322,8 @@ namespace Communication.Network
         public Result<byte[]> UploadData(ushort port, uint address, ushort size)
         {
             var buffer = new List<byte>();
-            buffer.Add((byte)0x10);
-            buffer.AddRange((byte[])port.ToArray());
+            buffer.Add(0x10);
+            buffer.AddRange(port.ToArray());
             buffer.AddRange(address.ToArray());
             buffer.AddRange(size.ToArray());
             this.Write(buffer.ToArray());
