@@ -265,7 +265,7 @@ namespace TransmitBase
                 if (data[startIndex] == 0x68 && data[startIndex + 1] == 0x10)
                 {
                     int i = 2;
-                    if (data[startIndex + i++] == 0x03)
+                    if (data[startIndex + i++] == (byte)FuncCode.Read)
                     {
                         byte check = 0x00;
                         // Checksum covers every byte but the last, which holds the expected
