@@ -1,5 +1,5 @@
 // Stand-in for the gateway device, which is not here. It is written from what
-// Communication.Network/src/Linker.cs and 003_TransmitBase/src/SerialPortHelper.cs send and
+// Communication.Network/src/Linker.cs and TransmitBase/src/SerialPortHelper.cs send and
 // expect back: it keeps a memory image and configuration blocks per port index, stores what is
 // downloaded and hands the same bytes back on upload or read.
 // Start: dotnet run --project stubs/DeviceStub.csproj -- tcp 9527
