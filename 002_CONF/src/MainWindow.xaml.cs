@@ -361,7 +361,7 @@ namespace CONF
 
                                     // On this path a node's pX entries get their monitor link even
                                     // when the node has no cmds.
-                                    foreach (Parameter2 px in node.DataFields)
+                                    foreach (DataField px in node.DataFields)
                                     {
                                         px.MonitorParent = node;
                                     }
@@ -370,7 +370,7 @@ namespace CONF
                                         {
                                             cmd.Parent = node;
                                             cmd.MonitorParent = node;
-                                            foreach (Parameter2 px in cmd.pxs)
+                                            foreach (DataField px in cmd.pxs)
                                             {
                                                 px.MonitorParent = cmd;
                                             }
@@ -1803,7 +1803,7 @@ namespace CONF
                                 // node are then merged into that same node, so several rows add
                                 // several cmds to one node.
                                 Node node = (Node)(this.nodes[0]).Clone();
-                                foreach (Parameter2 px in node.DataFields)
+                                foreach (DataField px in node.DataFields)
                                 {
                                     switch (px.type)
                                     {
@@ -1887,7 +1887,7 @@ namespace CONF
                                     finishInfo = string.Format("功能码无效：{0} 行， {1} 列", rowindex, dic["功能码"]);
                                     break;
                                 }
-                                foreach (Parameter2 px in cmd.pxs)
+                                foreach (DataField px in cmd.pxs)
                                 {
                                     if (px.showName != "功能码")
                                     {
@@ -2038,7 +2038,7 @@ namespace CONF
                                 titleRow.CreateCell(cellIndex).SetCellValue("Port");
                                 title.Add("Port", cellIndex++);
                             }
-                            foreach (Parameter2 px in node.DataFields)
+                            foreach (DataField px in node.DataFields)
                             {
                                 if (!title.ContainsKey(px.showName))
                                 {
@@ -2058,7 +2058,7 @@ namespace CONF
                                 }
                                 row.Cells[portindex].SetCellValue(serialNumber);
 
-                                foreach (Parameter2 px in node.DataFields)
+                                foreach (DataField px in node.DataFields)
                                 {
                                     switch (px.type)
                                     {
@@ -2082,7 +2082,7 @@ namespace CONF
                                             break;
                                     }
                                 }
-                                foreach (Parameter2 px in node.DataFields)
+                                foreach (DataField px in node.DataFields)
                                 {
                                     if (!title.ContainsKey(px.showName))
                                     {
@@ -2091,7 +2091,7 @@ namespace CONF
                                     }
                                 }
 
-                                foreach (Parameter2 px in cmd.pxs)
+                                foreach (DataField px in cmd.pxs)
                                 {
                                     if (!title.ContainsKey(px.showName))
                                     {

@@ -22,12 +22,12 @@ namespace CONF
 
 
         [JsonIgnore]
-        private IList<Parameter2> m_pxs;
+        private IList<DataField> m_pxs;
         /// <summary>
         /// 参数的集合
         /// 典型例子：IP地址，端口号
         /// </summary>
-        public IList<Parameter2> DataFields
+        public IList<DataField> DataFields
         {
             get
             {
@@ -40,7 +40,7 @@ namespace CONF
                     m_pxs = value;
                     if (m_pxs != null)
                     {
-                        foreach (Parameter2 item in m_pxs)
+                        foreach (DataField item in m_pxs)
                         {
                             item.MonitorParent = this;
                         }
@@ -85,12 +85,12 @@ namespace CONF
             Parameter parameter = new Parameter();
             parameter.index = this.index;
             parameter.Description = this.Description;
-            parameter.DataFields = new ObservableCollection<Parameter2>();
+            parameter.DataFields = new ObservableCollection<DataField>();
             if (this.DataFields != null)
             {
-                foreach (Parameter2 transparent in this.DataFields)
+                foreach (DataField transparent in this.DataFields)
                 {
-                    Parameter2 newPx = (Parameter2)transparent.Clone();
+                    DataField newPx = (DataField)transparent.Clone();
                     newPx.MonitorParent = parameter;
                     parameter.DataFields.Add(newPx);
                 }
@@ -108,7 +108,7 @@ namespace CONF
 
             if (DataFields != null)
             {
-                foreach (Parameter2 item in DataFields)
+                foreach (DataField item in DataFields)
                 {
                     byte[] data = item.GetBytes();
 
@@ -134,7 +134,7 @@ namespace CONF
             log.Debug(String.Format("Start Parse data, data's Length: {0}, offset: {1}", data.Length, offset));
             if (DataFields != null)
             {
-                foreach (Parameter2 subPxs in DataFields)
+                foreach (DataField subPxs in DataFields)
                 {
                     if (!subPxs.Parse(data, ref offset))
                     {

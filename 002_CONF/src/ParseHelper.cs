@@ -495,7 +495,7 @@ namespace CONF
             {
                 var para = new Parameter();
                 para.index = parameterIndex;
-                para.DataFields = new List<Parameter2>();
+                para.DataFields = new List<DataField>();
                 var d = dic["parameter"][parameterIndex];
                 foreach (var key in d.Keys)
                 {
@@ -521,7 +521,7 @@ namespace CONF
                 // The section key, which is the type, is the default. A type line inside the
                 // section sets it again to the same value.
                 cm.type = k;
-                cm.pxs = new List<Parameter2>();
+                cm.pxs = new List<DataField>();
                 var d = dic["cmd"][k];
                 foreach (var key in d.Keys)
                 {
@@ -550,7 +550,7 @@ namespace CONF
             {
                 var cm = new topic();
                 cm.type = k;
-                cm.pxs = new List<Parameter2>();
+                cm.pxs = new List<DataField>();
                 var d = dic["topic"][k];
                 foreach (var key in d.Keys)
                 {
@@ -599,9 +599,9 @@ namespace CONF
         /// 502 in the range 1..65535. An empty value still yields one element, so the type
         /// conversion throws.
         /// </summary>
-        public Parameter2 Parse(string name, string value)
+        public DataField Parse(string name, string value)
         {
-            Parameter2 ret = new Parameter2();
+            DataField ret = new DataField();
             ret.name = name;
             var dataArray = value.Split(new char[] { ',' });
             if (dataArray.Length > 0)

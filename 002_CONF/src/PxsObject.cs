@@ -20,11 +20,11 @@ namespace CONF
         public string name { get; set; }
 
         [JsonIgnore]
-        private IList<Parameter2> m_pxs;
+        private IList<DataField> m_pxs;
         /// <summary>
         /// 字段
         /// </summary>
-        public IList<Parameter2> pxs
+        public IList<DataField> pxs
         {
             get { return m_pxs; }
             set
@@ -32,7 +32,7 @@ namespace CONF
                 m_pxs = value;
                 if (m_pxs != null)
                 {
-                    foreach (Parameter2 item in m_pxs)
+                    foreach (DataField item in m_pxs)
                     {
                         item.MonitorParent = this;
                     }
@@ -77,10 +77,10 @@ namespace CONF
             target.name = name;
             if (pxs != null)
             {
-                List<Parameter2> list = new List<Parameter2>();
-                foreach (Parameter2 px in pxs)
+                List<DataField> list = new List<DataField>();
+                foreach (DataField px in pxs)
                 {
-                    list.Add((Parameter2)px.Clone());
+                    list.Add((DataField)px.Clone());
                 }
                 target.pxs = list;
             }
@@ -94,7 +94,7 @@ namespace CONF
         {
             if (pxs != null)
             {
-                foreach (Parameter2 item in pxs)
+                foreach (DataField item in pxs)
                 {
                     byte[] data = item.GetBytes();
                     memory.Write(data, 0, data.Length);
@@ -112,7 +112,7 @@ namespace CONF
             {
                 return null;
             }
-            foreach (Parameter2 px in item.pxs)
+            foreach (DataField px in item.pxs)
             {
                 if (!px.Parse(data, ref offset))
                 {

@@ -63,9 +63,9 @@ namespace CONF
 
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            if (item is Parameter2)
+            if (item is DataField)
             {
-                switch ((item as Parameter2).type)
+                switch ((item as DataField).type)
                 {
                     case 0:
                         return String;

@@ -33,12 +33,12 @@ namespace CONF
         /// 节点属性
         /// </summary>
         [JsonIgnore]
-        ObservableCollection<Parameter2> pxs;
+        ObservableCollection<DataField> pxs;
 
         /// <summary>
         /// 节点的属性
         /// </summary>
-        public ObservableCollection<Parameter2> DataFields
+        public ObservableCollection<DataField> DataFields
         {
             get
             {
@@ -52,7 +52,7 @@ namespace CONF
                     
                     if (pxs != null)
                     {
-                        foreach (Parameter2 item in pxs)
+                        foreach (DataField item in pxs)
                         {
                             item.MonitorParent = this;
                         }
@@ -144,10 +144,10 @@ namespace CONF
             newnode.Description = Description;
             if(DataFields != null)
             {
-                newnode.DataFields = new ObservableCollection<Parameter2>();
-                foreach (Parameter2 px in DataFields)
+                newnode.DataFields = new ObservableCollection<DataField>();
+                foreach (DataField px in DataFields)
                 {
-                    Parameter2 newpx = (Parameter2)px.Clone();
+                    DataField newpx = (DataField)px.Clone();
                     newpx.MonitorParent = newnode;
                     newnode.DataFields.Add(newpx);
                 }
@@ -191,7 +191,7 @@ namespace CONF
                 }
                 else
                 {
-                    foreach (Parameter2 item in DataFields)
+                    foreach (DataField item in DataFields)
                     {
                         byte[] data = item.GetBytes();
                         memory.Write(data, 0, data.Length);
@@ -237,7 +237,7 @@ namespace CONF
                 else
                 {
                     log.Trace(String.Format("tcp type node"));
-                    foreach (Parameter2 px in DataFields)
+                    foreach (DataField px in DataFields)
                     {
                         px.Parse(data, ref offset);
                         log.Trace(String.Format("{0}'s type: {1}", px.showName, px.type));
@@ -321,7 +321,7 @@ namespace CONF
         public Node()
         {
             Commands = new ObservableCollection<Command>();
-            DataFields = new ObservableCollection<Parameter2>();
+            DataFields = new ObservableCollection<DataField>();
         }
 	}
 }

@@ -12,7 +12,7 @@ namespace CONF
     /// <summary>
     /// 参数的字段(pX)，类型见px_type
     /// </summary>
-    public class Parameter2 : INotifyPropertyChanged, ICloneable, IDescriptionalObject, IChangeStateMonitor, IDataValidation
+    public class DataField : INotifyPropertyChanged, ICloneable, IDescriptionalObject, IChangeStateMonitor, IDataValidation
     {
         /// <summary>
         /// STRING字段在字节流中的固定长度，不足补0。
@@ -183,7 +183,7 @@ namespace CONF
 
         public object Clone()
         {
-            Parameter2 px = (Parameter2)MemberwiseClone();
+            DataField px = (DataField)MemberwiseClone();
             px.PropertyChanged = null;
             px.Root = null;
             px.MonitorParent = null;
@@ -238,7 +238,7 @@ namespace CONF
         /// </summary>
         public override bool Equals(object obj)
         {
-            Parameter2 px = obj as Parameter2;
+            DataField px = obj as DataField;
             if (px == null || px.type != type)
             {
                 return false;
