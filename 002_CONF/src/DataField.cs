@@ -203,9 +203,9 @@ namespace CONF
             string text = value == null ? string.Empty : value.ToString();
             switch (type)
             {
-                case 1:
-                case 2:
-                case 3:
+                case (int)px_type.UNSIGNED_CHAR:
+                case (int)px_type.UNSIGNED_SHORT:
+                case (int)px_type.UNSIGNED_INT:
                     long number;
                     if (!long.TryParse(text, out number))
                     {
@@ -216,14 +216,14 @@ namespace CONF
                         msg = string.Format("out of range [{0}, {1}]", min, max);
                     }
                     break;
-                case 4:
+                case (int)px_type.IP:
                     IPAddress address;
                     if (!IPAddress.TryParse(text, out address) || address.AddressFamily != AddressFamily.InterNetwork)
                     {
                         msg = "the ip address is invalid";
                     }
                     break;
-                case 0:
+                case (int)px_type.STRING:
                     if (Encoding.UTF8.GetByteCount(text) > StringLength)
                     {
                         msg = "out of range";
@@ -245,11 +245,11 @@ namespace CONF
             }
             switch (type)
             {
-                case 1: return px.unsigned_char_value == unsigned_char_value;
-                case 2: return px.unsigned_short_value == unsigned_short_value;
-                case 3: return px.unsigned_int_value == unsigned_int_value;
-                case 4: return px.ip_value == ip_value;
-                case 5: return px.selected_value == selected_value;
+                case (int)px_type.UNSIGNED_CHAR: return px.unsigned_char_value == unsigned_char_value;
+                case (int)px_type.UNSIGNED_SHORT: return px.unsigned_short_value == unsigned_short_value;
+                case (int)px_type.UNSIGNED_INT: return px.unsigned_int_value == unsigned_int_value;
+                case (int)px_type.IP: return px.ip_value == ip_value;
+                case (int)px_type.SELECTION: return px.selected_value == selected_value;
                 default: return px.string_value == string_value;
             }
         }
@@ -268,11 +268,11 @@ namespace CONF
             {
                 switch (type)
                 {
-                    case 1:
-                    case 5: return 1;
-                    case 2: return 2;
-                    case 3:
-                    case 4: return 4;
+                    case (int)px_type.UNSIGNED_CHAR:
+                    case (int)px_type.SELECTION: return 1;
+                    case (int)px_type.UNSIGNED_SHORT: return 2;
+                    case (int)px_type.UNSIGNED_INT:
+                    case (int)px_type.IP: return 4;
                     default: return StringLength;
                 }
             }
@@ -286,17 +286,17 @@ namespace CONF
             byte[] data;
             switch (type)
             {
-                case 1:
+                case (int)px_type.UNSIGNED_CHAR:
                     return new byte[] { unsigned_char_value };
-                case 2:
+                case (int)px_type.UNSIGNED_SHORT:
                     data = BitConverter.GetBytes(unsigned_short_value);
                     break;
-                case 3:
+                case (int)px_type.UNSIGNED_INT:
                     data = BitConverter.GetBytes(unsigned_int_value);
                     break;
-                case 4:
+                case (int)px_type.IP:
                     return IPAddress.Parse(ip_value).GetAddressBytes();
-                case 5:
+                case (int)px_type.SELECTION:
                     return new byte[] { (byte)selected_value };
                 default:
                     data = new byte[StringLength];
@@ -322,21 +322,21 @@ namespace CONF
             offset += size;
             switch (type)
             {
-                case 1:
+                case (int)px_type.UNSIGNED_CHAR:
                     unsigned_char_value = value[0];
                     break;
-                case 2:
+                case (int)px_type.UNSIGNED_SHORT:
                     Utils.EndianHandle(value, 2);
                     unsigned_short_value = BitConverter.ToUInt16(value, 0);
                     break;
-                case 3:
+                case (int)px_type.UNSIGNED_INT:
                     Utils.EndianHandle(value, 4);
                     unsigned_int_value = BitConverter.ToUInt32(value, 0);
                     break;
-                case 4:
+                case (int)px_type.IP:
                     ip_value = new IPAddress(value).ToString();
                     break;
-                case 5:
+                case (int)px_type.SELECTION:
                     selected_value = value[0];
                     break;
                 default:

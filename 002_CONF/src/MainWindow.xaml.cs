@@ -464,7 +464,7 @@ namespace CONF
                             // the lowest address, starting from 2, that no sibling already uses.
                             // Example: siblings at 2, 3 and 5 give 4. Every sibling node is
                             // assumed to have at least one pX.
-                            if (newnode.DataFields.Count != 0 && newnode.DataFields[0].type== 1) //修改站地址
+                            if (newnode.DataFields.Count != 0 && newnode.DataFields[0].type == (int)px_type.UNSIGNED_CHAR) //修改站地址
                             {
                                 HashSet<int> station_address = new HashSet<int>();
                                 foreach (Node item in protocol.nodes)

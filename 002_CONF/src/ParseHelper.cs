@@ -619,22 +619,22 @@ namespace CONF
                 // OverflowException.
                 switch (ret.type)
                 {
-                    case 0:
+                    case (int)px_type.STRING:
                         ret.string_value = dataArray[2].Trim().Trim('"');
                         break;
-                    case 1:
+                    case (int)px_type.UNSIGNED_CHAR:
                         ret.unsigned_char_value = Convert.ToByte(dataArray[2].Trim().Trim('"'));
                         break;
-                    case 2:
+                    case (int)px_type.UNSIGNED_SHORT:
                         ret.unsigned_short_value = Convert.ToUInt16(dataArray[2].Trim().Trim('"'));
                         break;
-                    case 3:
+                    case (int)px_type.UNSIGNED_INT:
                         ret.unsigned_int_value = Convert.ToUInt32(dataArray[2].Trim().Trim('"'));
                         break;
-                    case 4:
+                    case (int)px_type.IP:
                         ret.ip_value = dataArray[2].Trim().Trim('"');
                         break;
-                    case 5:
+                    case (int)px_type.SELECTION:
                         ret.enum_value = new List<string>();
                         // Enum options are separated by spaces within the third field, because the
                         // comma already separates fields. Empty entries from repeated spaces are

@@ -67,17 +67,17 @@ namespace CONF
             {
                 switch ((item as DataField).type)
                 {
-                    case 0:
+                    case (int)px_type.STRING:
                         return String;
-                    case 1:
+                    case (int)px_type.UNSIGNED_CHAR:
                         return UChar;
-                    case 2:
+                    case (int)px_type.UNSIGNED_SHORT:
                         return UShort;
-                    case 3:
+                    case (int)px_type.UNSIGNED_INT:
                         return UInt;
-                    case 4:
+                    case (int)px_type.IP:
                         return IP;
-                    case 5:
+                    case (int)px_type.SELECTION:
                         return Enum;
                     default:
                         break;

@@ -184,7 +184,7 @@ namespace CONF
             if (DataFields != null && DataFields.Count>0)
             {
                 /** 协议类型是rtu的，值保留一个slaveStationAddress */
-                if (DataFields[0].type== 1)
+                if (DataFields[0].type == (int)px_type.UNSIGNED_CHAR)
                 {
                     byte[] data = DataFields[0].GetBytes();
                     memory.Write(data, 0, data.Length);
@@ -229,7 +229,7 @@ namespace CONF
             /** 协议类型是rtu的，从站地址仅有一个值 */
             if (DataFields != null && DataFields.Count > 0)
             {
-                if (DataFields[0].type == 1)
+                if (DataFields[0].type == (int)px_type.UNSIGNED_CHAR)
                 {
                     DataFields[0].Parse(data, ref offset);
                     log.Trace(String.Format("rtu type node, slave station address: {0}", DataFields[0].unsigned_char_value));
