@@ -279,8 +279,8 @@ namespace CONF.Dialogs
 					{
 						switch (cmd.type)
 						{
-							case 0:
-							case 1:
+							case (int)InsideCmdType.ReadBits:
+							case (int)InsideCmdType.WriteMultiBits:
 								#region com_bit tst bit
 
 								ushort pos = cmd.pxs[2].unsigned_short_value;   //遥信pos
@@ -310,8 +310,8 @@ namespace CONF.Dialogs
 								//跳出swith
 								break;
 
-							case 2:
-							case 3:
+							case (int)InsideCmdType.ReadRegs:
+							case (int)InsideCmdType.WriteMultiRegs:
 								#region com_register to com_num4
 
 								ushort baseAddr = cmd.pxs[3].unsigned_short_value;
@@ -342,7 +342,7 @@ namespace CONF.Dialogs
 								//跳出swith
 								break;
 
-							case 4:
+							case (int)InsideCmdType.ReadBit:
 								#region com_bit wr bit
 								ushort wrAddr = cmd.pxs[2].unsigned_short_value;   //遥控pos
 								byte wrPos = cmd.pxs[3].unsigned_char_value;
@@ -361,7 +361,7 @@ namespace CONF.Dialogs
 								#endregion
 								//跳出swith
 								break;
-							case 5:
+							case (int)InsideCmdType.ReadReg:
 								#region com_byte
 								// Type 5 claims the two bytes at addr5 and addr5+1.
 								ushort addr5 = cmd.pxs[2].unsigned_short_value;
@@ -384,7 +384,7 @@ namespace CONF.Dialogs
 								#endregion
 								//跳出swith
 								break;
-							case 6:
+							case (int)InsideCmdType.ReadHeartBit:
 								#region fuq_force single coil
 								ushort coiltype6 = cmd.pxs[3].unsigned_short_value;
 								ushort pos6 = cmd.pxs[2].unsigned_short_value;
@@ -408,7 +408,7 @@ namespace CONF.Dialogs
 								//跳出swith
 								break;
 
-							case 7:
+							case (int)InsideCmdType.WriteRegs:
 								#region fuq_force  multipe register  fuq_write_regs15Port  fuq_write register fc15,fc16
 
 								ushort addr7 = cmd.pxs[3].unsigned_short_value;
