@@ -17,10 +17,9 @@ namespace CONF.Services
             SerialPort port = null;
             try
             {
-                port = new SerialPort(comPortName, 0x1c200, Parity.None, 8, StopBits.One);
-                // Literal 100 ms, equal to ReadTimeOut and WriteTimeOut; change both together.
-                port.ReadTimeout = 100;
-                port.WriteTimeout = 100;
+                port = new SerialPort(comPortName, 115200, Parity.None, 8, StopBits.One);
+                port.ReadTimeout = ReadTimeOut;
+                port.WriteTimeout = WriteTimeOut;
             }
             catch (Exception)
             {
