@@ -765,12 +765,12 @@ namespace CONF
                 if (treeView.SelectedItem is Node)
                 {
                     Node node = treeView.SelectedItem as Node;
-                    e.CanExecute = node.Parent.nodes.IndexOf(node) != ((int)(node.Parent.nodes.Count - 1));
+                    e.CanExecute = node.Parent.nodes.IndexOf(node) != node.Parent.nodes.Count - 1;
                 }
                 else if (treeView.SelectedItem is Command)
                 {
                     Command cmd = treeView.SelectedItem as Command;
-                    e.CanExecute = cmd.Parent.Commands.IndexOf(cmd) != ((int)(cmd.Parent.Commands.Count - 1));
+                    e.CanExecute = cmd.Parent.Commands.IndexOf(cmd) != cmd.Parent.Commands.Count - 1;
                 }
             }
         }
@@ -843,7 +843,7 @@ namespace CONF
                     {
                         IsSerialPort = setup.IsSerialPort;
                         IP = setup.IP;
-                        COMMOperationService.SerialPort = (setup as COMMSetupDialog).SelectedPort;
+                        COMMOperationService.SerialPort = setup.SelectedPort;
                     }
                     else
                     {
@@ -1111,7 +1111,7 @@ namespace CONF
                     {
                         IsSerialPort = setup.IsSerialPort;
                         IP = setup.IP;
-                        COMMOperationService.SerialPort = (setup as COMMSetupDialog).SelectedPort;
+                        COMMOperationService.SerialPort = setup.SelectedPort;
                     }
                     else
                     {
@@ -1401,9 +1401,7 @@ namespace CONF
                                 SortClass<Command>.Sort(sort_cmds, new Compairator());
                                 foreach (Command cmd in sort_cmds)
                                 {
-                                    int type = cmd.type;
-
-                                    switch (type)
+                                    switch (cmd.type)
                                     {
                                         // For bit commands, pxs[2] holds the quantity, pxs[3] the
                                         // assigned address, and pxs[4] the starting bit. The space

@@ -275,7 +275,7 @@ namespace CONF
                 }
                 else
                 {
-                    memory.WriteByte((byte)0);
+                    memory.WriteByte(0);
                 }
             }
             else if (Kind == 6)
@@ -291,7 +291,7 @@ namespace CONF
                 }
                 else
                 {
-                    memory.WriteByte((byte)0);
+                    memory.WriteByte(0);
                 }
             }
             return memory.ToArray();

@@ -211,7 +211,7 @@ namespace CONF
             }
             else
             {
-                memory.WriteByte((byte)0);
+                memory.WriteByte(0);
             }
 
 

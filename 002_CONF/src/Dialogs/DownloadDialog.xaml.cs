@@ -118,8 +118,8 @@ namespace CONF.Dialogs
 		private byte[] GetPackage(byte[] data, ref int offset, uint address)
 		{
 			MemoryStream stream = new MemoryStream();
-			stream.WriteByte((byte)0x68);
-			stream.WriteByte((byte)0x10);
+			stream.WriteByte(0x68);
+			stream.WriteByte(0x10);
 			// The checksum starts at 120 and adds the address bytes, length and data, wrapping
 			// modulo 256; the two header bytes are not part of it.
 			byte checksum = (byte)this.MaxPackageLength;

@@ -141,7 +141,7 @@ namespace CONF.Dialogs
                     if (recD != null && recD.Length >= 10)
                     {
                         SearchingDevice dev = new SearchingDevice();
-                        dev.IP = string.Format(string.Format("{0}.{1}.{2}.{3}", recD[0], recD[1], recD[2], recD[3]));
+                        dev.IP = string.Format("{0}.{1}.{2}.{3}", recD[0], recD[1], recD[2], recD[3]);
                         dev.MAC = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", recD[4], recD[5], recD[6], recD[7], recD[8], recD[9]);
                         try
                         {

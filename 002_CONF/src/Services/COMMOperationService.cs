@@ -92,7 +92,6 @@ namespace CONF.Services
                 if (success)
                 {
                     data = device.GetBytes();
-                    int length = data.Length;
                     baseAddress = device.BaseAddress;
                     // The device block goes first, at the device's own base address, before any
                     // port block.
@@ -112,7 +111,6 @@ namespace CONF.Services
                     {
                         baseAddress = port.BaseAddress;
                         data = port.GetBytes();
-                        int portLength = data.Length;
                         // Each port is written at its own base address; the loop stops at the
                         // first port that fails.
                         success = true;
@@ -359,9 +357,7 @@ namespace CONF.Services
                         PasswordDialog dialog = new PasswordDialog {
                             Owner = Application.Current.MainWindow
                         };
-                        bool? nullable = dialog.ShowDialog();
-                        bool flag = true;
-                        if ((nullable.GetValueOrDefault() == flag) & nullable.HasValue)
+                        if (dialog.ShowDialog() == true)
                         {
                             pwd = dialog.Password;
                         }

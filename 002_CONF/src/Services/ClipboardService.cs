@@ -16,8 +16,7 @@ namespace CONF.Services
         {
             if (ReferenceEquals(model, null))
             {
-                object obj2 = sync;
-                lock (obj2)
+                lock (sync)
                 {
                     // Checked again inside the lock so two threads racing past the first check
                     // create only one instance.

@@ -22,8 +22,7 @@ namespace CONF.Services
         {
             if (ReferenceEquals(model, null))
             {
-                object obj2 = sync;
-                lock (obj2)
+                lock (sync)
                 {
                     // Checked again under the lock so concurrent first calls share one instance.
                     if (ReferenceEquals(model, null))
