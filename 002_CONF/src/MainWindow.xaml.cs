@@ -506,7 +506,7 @@ namespace CONF
                         if (selectTopic.ShowDialog() == true)
                         {
                             Protocol temp = treeView.SelectedItem as Protocol;
-                            var userDefinePoints = selectTopic.SelectedCmd.Clone() as topic;
+                            var userDefinePoints = selectTopic.SelectedTopic.Clone() as topic;
                             if (temp.topics == null) temp.topics = new System.Collections.ObjectModel.ObservableCollection<topic>();
                             userDefinePoints.MonitorParent = temp;
                             userDefinePoints.Parent = temp;

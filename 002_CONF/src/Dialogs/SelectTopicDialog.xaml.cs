@@ -29,11 +29,11 @@ namespace CONF.Dialogs
         /// <summary>
         /// 选中的主题
         /// </summary>
-        public topic SelectedCmd { get { return listBox.SelectedItem as topic; } }
+        public topic SelectedTopic { get { return listBox.SelectedItem as topic; } }
 
         private void OKClick(object sender, RoutedEventArgs e)
         {
-            if (SelectedCmd != null)
+            if (SelectedTopic != null)
             {
                 this.DialogResult = true;
             }
