@@ -2002,22 +2002,22 @@ namespace CONF
         /// </summary>
         private void ExportExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            SaveFileDialog ofd = new SaveFileDialog();
-            ofd.Filter = "*.xls|*.xls";
-            ofd.Title = "导出";
-            if (ofd.ShowDialog() == true)
+            SaveFileDialog sfd = new SaveFileDialog();
+            sfd.Filter = "*.xls|*.xls";
+            sfd.Title = "导出";
+            if (sfd.ShowDialog() == true)
             {
                 Device device = (this.treeView.ItemsSource as IList<Device>)[0];
                 HSSFWorkbook workbook = new HSSFWorkbook();
-                DocumentSummaryInformation info1 = PropertySetFactory.CreateDocumentSummaryInformation();
+                DocumentSummaryInformation documentSummaryInfo = PropertySetFactory.CreateDocumentSummaryInformation();
                 // The workbook carries fixed summary metadata and a single sheet.
-                info1.Company = "example";
-                SummaryInformation info2 = PropertySetFactory.CreateSummaryInformation();
-                info2.Title = "modbus point table";
-                info2.Subject = "automatic generated document";
-                info2.Author = "example";
-                workbook.DocumentSummaryInformation = info1;
-                workbook.SummaryInformation = info2;
+                documentSummaryInfo.Company = "example";
+                SummaryInformation summaryInfo = PropertySetFactory.CreateSummaryInformation();
+                summaryInfo.Title = "modbus point table";
+                summaryInfo.Subject = "automatic generated document";
+                summaryInfo.Author = "example";
+                workbook.DocumentSummaryInformation = documentSummaryInfo;
+                workbook.SummaryInformation = summaryInfo;
                 ISheet sheet = workbook.CreateSheet("sheet 1");
                 int rowIndex = 0;
                 int cellIndex = 0;
@@ -2151,7 +2151,7 @@ namespace CONF
                 try
                 {
                     workbook.Write(memoryStream);
-                    System.IO.File.WriteAllBytes(ofd.FileName, memoryStream.ToArray());
+                    System.IO.File.WriteAllBytes(sfd.FileName, memoryStream.ToArray());
                 }
                 catch(Exception ex)
                 {

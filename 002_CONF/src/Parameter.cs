@@ -88,9 +88,9 @@ namespace CONF
             parameter.DataFields = new ObservableCollection<DataField>();
             if (this.DataFields != null)
             {
-                foreach (DataField transparent in this.DataFields)
+                foreach (DataField px in this.DataFields)
                 {
-                    DataField newPx = (DataField)transparent.Clone();
+                    DataField newPx = (DataField)px.Clone();
                     newPx.MonitorParent = parameter;
                     parameter.DataFields.Add(newPx);
                 }

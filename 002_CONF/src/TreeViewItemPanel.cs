@@ -42,8 +42,8 @@ namespace CONF
                    dc.DrawLine(pen, startPoint, endPoint);
                }
                TreeViewItem last = this.Children[this.Children.Count - 1] as TreeViewItem;
-               System.Windows.Point endPoint2 = last.TranslatePoint(new System.Windows.Point(), this);
-               startPoint.Y = endPoint2.Y;
+               System.Windows.Point lastPoint = last.TranslatePoint(new System.Windows.Point(), this);
+               startPoint.Y = lastPoint.Y;
                // The last child gets only an 8-unit stub from its top edge. For example, a top at
                // Y=40 draws from 40 to 48.
                endPoint.Y = startPoint.Y + 8;

@@ -29,8 +29,8 @@ namespace CONF.Dialogs
 
 			Loaded += (sender, e) =>
 			{
-				var tmp = SerialPort.GetPortNames();
-				if (tmp == null || tmp.Length < 1)
+				var portNames = SerialPort.GetPortNames();
+				if (portNames == null || portNames.Length < 1)
 				{
 					MessageBox.Show("No Found COM!!!");
 					DialogResult = false;
@@ -38,7 +38,7 @@ namespace CONF.Dialogs
 				}
 				else
 				{
-					this.listBox.ItemsSource = tmp;
+					this.listBox.ItemsSource = portNames;
 					this.listBox.SelectedIndex = 0;
 				}
 			};
@@ -92,12 +92,12 @@ namespace CONF.Dialogs
 				{
 					if (port != null)
 					{
-						var data1 = port.GetBytes();
+						var portData = port.GetBytes();
 						offset = port.BaseAddress;
 						startIndex = 0;
-						while (startIndex < data1.Length)
+						while (startIndex < portData.Length)
 						{
-							var sendData = GetPackage(data1, ref startIndex, offset);
+							var sendData = GetPackage(portData, ref startIndex, offset);
 							if (!SendingData(sendData, 0, sendData.Length))
 							{
 								serialPort.Close();
