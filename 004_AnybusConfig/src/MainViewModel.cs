@@ -1166,7 +1166,7 @@ namespace AnybusConfig
             MemoryStream buff = new MemoryStream();
             buff.Write(Version.ToArray(), 0, ExtendMethods.Sizeof(Version));
             buff.Write(dev.ID.ToArray(), 0, ExtendMethods.Sizeof(dev.ID));
-            buff.Write(((int)0).ToArray(), 0, ExtendMethods.Sizeof((int)0));
+            buff.Write(0.ToArray(), 0, ExtendMethods.Sizeof(0));
             // The programming time is in whole seconds since 2000-01-01 local time, truncated to a
             // UInt32.
             UInt32 dt = (UInt32)(DateTime.Now - new DateTime(2000, 1, 1, 0, 0, 0)).TotalSeconds;

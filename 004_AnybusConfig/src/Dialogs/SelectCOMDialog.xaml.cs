@@ -85,7 +85,7 @@ namespace AnybusConfig.Dialogs
                     }
                     // SelectedIndex is used as the index into InstanceList. This assumes the combo
                     // box shows that list in the same order.
-                    COMName = (string)InstanceList[comCombox.SelectedIndex];
+                    COMName = InstanceList[comCombox.SelectedIndex];
                 }
                 else
                 {

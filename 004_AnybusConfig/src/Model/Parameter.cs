@@ -444,20 +444,20 @@ namespace AnybusConfig.Model
         {
             // The value is truncated to its low byte, so an int of 300 is shown as "0x2C"; other
             // types pass through unchanged.
-            if (value is long v)
+            if (value is long lval)
             {
-                byte sv = (byte)(long)value;
+                byte sv = (byte)lval;
                 // X2 always gives two upper-case digits, for example 10 becomes "0x0A".
                 return $"0x{sv:X2}";
             }
-            else if (value is int v1)
+            else if (value is int ival)
             {
-                byte sv = (byte)(int)value;
+                byte sv = (byte)ival;
                 return $"0x{sv:X2}";
             }
-            else if (value is short v2)
+            else if (value is short sval)
             {
-                byte sv = (byte)(short)value;
+                byte sv = (byte)sval;
                 return $"0x{sv:X2}";
             }
             else if (value is byte)

@@ -566,14 +566,14 @@ namespace AnybusConfig.Model
 
             // Frame templates are copied by index. This needs all frames above to be in place
             // already.
-            var outputAddress = root.CreateFrame((int)FrameTypes.ByteConst);
+            var outputAddress = root.CreateFrame(FrameTypes.ByteConst);
             outputAddress.Parent = writeSingleCoil;
             outputAddress.Parameters[0].Byte = 0;
             outputAddress.Parameters[0].IsEnabled = false;
             outputAddress.Text = "Slave Address";
             writeSingleCoil.Frames.Add(outputAddress);
 
-            outputAddress = root.CreateFrame((int)FrameTypes.ByteConst);
+            outputAddress = root.CreateFrame(FrameTypes.ByteConst);
             outputAddress.Parent = writeSingleCoil;
             outputAddress.Parameters[0].Byte = (byte)ProtocolFunctionTypes.WriteSingleCoil;
             outputAddress.Parameters[0].IsEnabled = false;
@@ -581,21 +581,21 @@ namespace AnybusConfig.Model
             outputAddress.Text = "Function";
             writeSingleCoil.Frames.Add(outputAddress);
 
-            outputAddress = root.CreateFrame((int)FrameTypes.WordConst);
+            outputAddress = root.CreateFrame(FrameTypes.WordConst);
             outputAddress.Parent = writeSingleCoil;
             outputAddress.Parameters[0].UInt16 = 5;
             outputAddress.Text = "Output Address";
             writeSingleCoil.Frames.Add(outputAddress);
 
             // Parameters[0] is Data Length and Parameters[1] is Data Location on a Data frame.
-            outputAddress = root.CreateFrame((int)FrameTypes.Data);
+            outputAddress = root.CreateFrame(FrameTypes.Data);
             outputAddress.Parent = writeSingleCoil;
             outputAddress.Parameters[0].UInt16 = 1;
             outputAddress.Parameters[1].UInt16 = 512;
             outputAddress.Text = "Output Value";
             writeSingleCoil.Frames.Add(outputAddress);
 
-            var check = root.CreateFrame((int)FrameTypes.Checksum);
+            var check = root.CreateFrame(FrameTypes.Checksum);
             check.Parent = writeSingleCoil;
 
             writeSingleCoil.Frames.Add(check);
@@ -628,14 +628,14 @@ namespace AnybusConfig.Model
             writeMultipleCoils.Frames[1].Parameters[0].Byte = (byte)ProtocolFunctionTypes.WriteMultipleCoils;
             writeMultipleCoils.Frames[2].Text = "Starting Address (Hi,Lo)";
 
-            var qtyOfOutputs = root.CreateFrame((int)FrameTypes.WordConst);
+            var qtyOfOutputs = root.CreateFrame(FrameTypes.WordConst);
             qtyOfOutputs.Parent = writeMultipleCoils;
             qtyOfOutputs.Text = "Quantity Of Outputs (Hi,Lo)";
             // After inserting at 3 and at 4, the original Data frame moves from index 3 to index
             // 5, which the next rename relies on.
             writeMultipleCoils.Frames.Insert(3, qtyOfOutputs);
 
-            var byteCount = root.CreateFrame((int)FrameTypes.ByteConst);
+            var byteCount = root.CreateFrame(FrameTypes.ByteConst);
             byteCount.Parent = writeMultipleCoils;
             byteCount.Text = "Byte Count";
             writeMultipleCoils.Frames.Insert(4, byteCount);
@@ -875,14 +875,14 @@ namespace AnybusConfig.Model
             response.IsPredefined = true;
 
 
-            slaveAddress = root.CreateFrame((int)FrameTypes.ByteConst);
+            slaveAddress = root.CreateFrame(FrameTypes.ByteConst);
             slaveAddress.Text = "Slave Address";
             slaveAddress.Description = "Slave Address";
             slaveAddress.IsEnabled = false;
             slaveAddress.Parent = response;
             response.Frames.Add(slaveAddress);
 
-            function = root.CreateFrame((int)FrameTypes.ByteConst);
+            function = root.CreateFrame(FrameTypes.ByteConst);
             function.Text = "Function";
             function.Description = "Function";
             function.Parameters[0].Byte = (byte)ProtocolFunctionTypes.ReadCoils;
@@ -891,19 +891,19 @@ namespace AnybusConfig.Model
             function.Parent = response;
             response.Frames.Add(function);
 
-            var byteCount1 = root.CreateFrame((int)FrameTypes.ByteConst);
+            var byteCount1 = root.CreateFrame(FrameTypes.ByteConst);
             byteCount1.Text = "Byte Count";
             byteCount1.Description = "Byte count";
             byteCount1.Parent = response;
             response.Frames.Add(byteCount1);
 
-            var coilStatus = root.CreateFrame((int)FrameTypes.Data);
+            var coilStatus = root.CreateFrame(FrameTypes.Data);
             coilStatus.Text = "Coil Status";
             coilStatus.Description = "Coil Status";
             coilStatus.Parent = response;
             response.Frames.Add(coilStatus);
 
-            check = root.CreateFrame((int)FrameTypes.Checksum);
+            check = root.CreateFrame(FrameTypes.Checksum);
             check.Parent = response;
             check.IsEnabled = false;
             response.Frames.Add(check);
@@ -1044,7 +1044,7 @@ namespace AnybusConfig.Model
             qtyOfInputAddr.Parent = query;
             query.Frames.Add(qtyOfInputAddr);
 
-            check = root.CreateFrame((int)FrameTypes.Checksum);
+            check = root.CreateFrame(FrameTypes.Checksum);
             check.Parent = query;
             query.Frames.Add(check);
 
@@ -1057,7 +1057,7 @@ namespace AnybusConfig.Model
             response.Description = "Response";
             response.IsPredefined = true;
 
-            slaveAddress = root.CreateFrame((int)FrameTypes.ByteConst);
+            slaveAddress = root.CreateFrame(FrameTypes.ByteConst);
             slaveAddress.Text = "Slave Address";
             slaveAddress.Description = "Slave Address";
             slaveAddress.Parent = response;
@@ -1065,7 +1065,7 @@ namespace AnybusConfig.Model
             slaveAddress.Parameters[0].IsEnabled = false;
             response.Frames.Add(slaveAddress);
 
-            function = root.CreateFrame((int)FrameTypes.ByteConst);
+            function = root.CreateFrame(FrameTypes.ByteConst);
             function.Text = "Function";
             function.Description = "Function";
             function.Parameters[0].Byte = (byte)ProtocolFunctionTypes.ReadHoldingRegs;
@@ -1074,19 +1074,19 @@ namespace AnybusConfig.Model
             function.Parent = response;
             response.Frames.Add(function);
 
-            byteCount1 = root.CreateFrame((int)FrameTypes.ByteConst);
+            byteCount1 = root.CreateFrame(FrameTypes.ByteConst);
             byteCount1.Text = "Byte Count";
             byteCount1.Description = "Byte count";
             byteCount1.Parent = response;
             response.Frames.Add(byteCount1);
 
-            var regValue = root.CreateFrame((int)FrameTypes.Data);
+            var regValue = root.CreateFrame(FrameTypes.Data);
             regValue.Text = "Register Value";
             regValue.Description = "Register Value";
             regValue.Parent = response;
             response.Frames.Add(regValue);
 
-            check = root.CreateFrame((int)FrameTypes.Checksum);
+            check = root.CreateFrame(FrameTypes.Checksum);
             check.Parent = response;
             response.Frames.Add(check);
 
@@ -1143,7 +1143,7 @@ namespace AnybusConfig.Model
             qtyOfInputAddr.Parent = query;
             query.Frames.Add(qtyOfInputAddr);
 
-            check = root.CreateFrame((int)FrameTypes.Checksum);
+            check = root.CreateFrame(FrameTypes.Checksum);
             check.Parent = query;
             query.Frames.Add(check);
 
