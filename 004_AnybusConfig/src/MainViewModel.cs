@@ -242,8 +242,7 @@ namespace AnybusConfig
         /// </summary>
         public void NewProject(object para = null)
         {
-            bool? t = OkToClose();
-            if (t == true)
+            if (OkToClose() == true)
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -277,8 +276,7 @@ namespace AnybusConfig
                 try
                 {
                     string json = System.IO.File.ReadAllText(dlg.FileName);
-                    var root = JsonConvert.DeserializeObject<Root>(json);
-                    Root = root;
+                    Root = JsonConvert.DeserializeObject<Root>(json);
                
                     Root.Text = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName);
                     ProjectPath = dlg.FileName;
@@ -336,8 +334,7 @@ namespace AnybusConfig
 
         public void CloseProject(object para = null)
         {
-            bool? flag = OkToClose();
-            if (flag == true)
+            if (OkToClose() == true)
             {
                 Root = null;
                 DataChanged = false;
@@ -426,8 +423,7 @@ namespace AnybusConfig
 
         public void Exit(object para = null)
         {
-            bool? result = OkToClose();
-            if (result == true)
+            if (OkToClose() == true)
             {
                 Application.Current.MainWindow.Close();
             }
@@ -550,8 +546,7 @@ namespace AnybusConfig
                                 // Index 0 (Master Mode) picks the master subnet template, anything
                                 // else the generic data subnet.
                                 var subNet = Predefined.CreateSubNetwork((com.Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork));
-                                byte[] subNetData = null;
-                                subNetData = UploadData(serial, net.Subnets[i].Address, net.Subnets[i].Size);
+                                byte[] subNetData = UploadData(serial, net.Subnets[i].Address, net.Subnets[i].Size);
                                 p = 0;
                                 subNet.LoadComponentFromData(subNetData, ref p);
                                 subNet.Parent = projecct;
@@ -733,8 +728,7 @@ namespace AnybusConfig
                                     error = true;
                                     break;
                                 }
-                                byte[] subNetData = null;
-                                subNetData = resp1.Value;
+                                byte[] subNetData = resp1.Value;
                                 p = 0;
                                 subNet.LoadComponentFromData(subNetData, ref p);
                                 subNet.Parent = projecct;

@@ -17,36 +17,31 @@ namespace AnybusConfig.Model
                     {
                         // The cast keeps only the low 32 bits of the long.
                         var val = (uint)lval;
-                        var result = string.Format("0x{0:X8}", val);
-                        return result;
+                        return string.Format("0x{0:X8}", val);
                     }
 
                 case int ival:
                     {
                         var val = (uint)ival;
-                        var result = string.Format("0x{0:X8}", val);
-                        return result;
+                        return string.Format("0x{0:X8}", val);
                     }
 
                 case uint uival:
                     {
-                        var result = string.Format("0x{0:X8}", uival);
-                        return result;
+                        return string.Format("0x{0:X8}", uival);
                     }
 
                 case short sval:
                     {
                         // A short is sign-extended, so -1 shows as "0xFFFFFFFF".
                         var val = (uint)sval;
-                        var result = string.Format("0x{0:X8}", val);
-                        return result;
+                        return string.Format("0x{0:X8}", val);
                     }
 
                 case byte bval:
                     {
                         var val = (uint)bval;
-                        var result = string.Format("0x{0:X8}", val);
-                        return result;
+                        return string.Format("0x{0:X8}", val);
                     }
 
                 default:
@@ -62,8 +57,7 @@ namespace AnybusConfig.Model
                     {
                         // Parsing accepts an optional "0x" prefix. Values above 0xFFFFFFFF throw
                         // OverflowException, and the result is always a uint.
-                        var result = System.Convert.ToUInt32(sval, 16);
-                        return result;
+                        return System.Convert.ToUInt32(sval, 16);
                     }
                 default:
                     return value;

@@ -18,15 +18,13 @@ namespace AnybusConfig.Model
                         // The cast keeps only the low 16 bits, so 0x12345 shows as "0x2345"
                         // without any error.
                         var val = (ushort)lval;
-                        var result = string.Format("0x{0:X4}", val);
-                        return result;
+                        return string.Format("0x{0:X4}", val);
                     }
 
                 case int ival:
                     {
                         var val = (ushort)ival;
-                        var result = string.Format("0x{0:X4}", val);
-                        return result;
+                        return string.Format("0x{0:X4}", val);
                     }
 
                 case short sval:
@@ -34,21 +32,18 @@ namespace AnybusConfig.Model
                         // Negative values show as their two's-complement pattern, so -1 shows as
                         // "0xFFFF".
                         var val = (ushort)sval;
-                        var result = string.Format("0x{0:X4}", val);
-                        return result;
+                        return string.Format("0x{0:X4}", val);
                     }
 
                 case ushort usval:
                     {
-                        var result = string.Format("0x{0:X4}", usval);
-                        return result;
+                        return string.Format("0x{0:X4}", usval);
                     }
 
                 case byte bval:
                     {
                         var val = (ushort)bval;
-                        var result = string.Format("0x{0:X4}", val);
-                        return result;
+                        return string.Format("0x{0:X4}", val);
                     }
 
                 default:
@@ -66,8 +61,7 @@ namespace AnybusConfig.Model
                         // text throws FormatException, and values above 0xFFFF throw
                         // OverflowException. The result is always a ushort, whatever type the
                         // source property has.
-                        var result = System.Convert.ToUInt16(sval, 16);
-                        return result;
+                        return System.Convert.ToUInt16(sval, 16);
                     }
                 default:
                     return value;
