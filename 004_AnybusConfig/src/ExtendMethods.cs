@@ -594,7 +594,7 @@ namespace AnybusConfig
             for(int i = 0; i < com.Device.Subnets.Count; i++)
             {
                 // The communicator's Protocol Mode picks the subnet template, as on upload.
-                var subnet = PredefineObjects.Predefined.CreateSubNetwork((SubNetworkTypes)(root.Components[1].Parameters[2].Index == 0 ? 0 : 1));
+                var subnet = PredefineObjects.Predefined.CreateSubNetwork(root.Components[1].Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork);
                 subnet.LoadComponentFromData(data, ref index);
                 subnet.Parent = root;
                 root.Components.Add(subnet);

@@ -501,7 +501,7 @@ namespace AnybusConfig.Model
             query.Parameters.Add(new Parameter()
             {
                 Text = "Update Mode",
-                Index = 0,
+                Index = (int)UpdateModeTypes.Cyclically,
                 Type = ParameterTypes.EnumIndex,
                 Items = new List<string>(new string[]{
                     "Cyclically",
