@@ -1501,7 +1501,7 @@ namespace AnybusConfig.Model
 
             #region WriteMultipleRegisters
 
-            group = group = new Group();
+            group = new Group();
             group.IsPredefined = true;
             group.Text = "Write Multiple Registers";
             group.Description = "Write Multiple Registers";
