@@ -580,9 +580,9 @@ namespace AnybusConfig
                 Text = Application.Current.FindResource("Uploaded Project") as string
             };
 
-            var com = LoadComponentFromData(data, ref index);
-            com.Parent = root;
-            root.Components.Add(com);
+            var bus = LoadComponentFromData(data, ref index);
+            bus.Parent = root;
+            root.Components.Add(bus);
 
             root.Components.Add(PredefineObjects.Predefined.CreateCommunicator());
             // The communicator is filled in place from the stream, so its parameter list must
@@ -591,7 +591,7 @@ namespace AnybusConfig
 
             // The subnet count comes from the loaded device, not from the stream; the leading
             // count read above is not used to drive this loop.
-            for(int i = 0; i < com.Device.Subnets.Count; i++)
+            for(int i = 0; i < bus.Device.Subnets.Count; i++)
             {
                 // The communicator's Protocol Mode picks the subnet template, as on upload.
                 var subnet = PredefineObjects.Predefined.CreateSubNetwork(root.Components[1].Parameters[2].Index == 0 ? SubNetworkTypes.GenericDataSubNetwork : SubNetworkTypes.ABCCMSubNetwork);

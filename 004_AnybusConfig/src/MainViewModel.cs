@@ -442,8 +442,8 @@ namespace AnybusConfig
             }
             if (IsCOM == true)
             {
-                string cmd = ComName;
-                if (string.IsNullOrEmpty(cmd))
+                string portName = ComName;
+                if (string.IsNullOrEmpty(portName))
                 {
                     MessageDialog.ShowOC(Application.Current.MainWindow, LangText("Configure the COM first, try again please"), LangText("Error"), LangText("OK"), LangText("Cancel"));
                     return;
@@ -451,7 +451,7 @@ namespace AnybusConfig
                 SerialPort serial = null;
                 try
                 {
-                    serial = SerialPortHelper.InitSerialPort(cmd);
+                    serial = SerialPortHelper.InitSerialPort(portName);
                     serial.Open();
                 }
                 catch (Exception ex)
@@ -505,12 +505,12 @@ namespace AnybusConfig
                         p += 32;
                         p += 32;
                         p += 32;
-                        bool passwordIsEmpty = false;
+                        bool passwordIsSet = false;
                         foreach (var b in password)
                         {
                             if (b != 0)
                             {
-                                passwordIsEmpty = true;
+                                passwordIsSet = true;
                                 break;
                             }
                         }
@@ -680,12 +680,12 @@ namespace AnybusConfig
                         p += 32;
                         p += 32;
                         p += 32;
-                        bool passwordIsEmpty = false;
+                        bool passwordIsSet = false;
                         foreach (var b in password)
                         {
                             if (b != 0)
                             {
-                                passwordIsEmpty = true;
+                                passwordIsSet = true;
                                 break;
                             }
                         }
@@ -838,8 +838,8 @@ namespace AnybusConfig
         {
             if (IsCOM == true)
             {
-                string cmd = ComName;
-                if (string.IsNullOrEmpty(cmd))
+                string portName = ComName;
+                if (string.IsNullOrEmpty(portName))
                 {
                     MessageDialog.ShowOC(Application.Current.MainWindow, LangText("Configure the COM first, try again please"), LangText("Error"), LangText("OK"), LangText("Cancel"));
                     return;
@@ -847,7 +847,7 @@ namespace AnybusConfig
                 SerialPort serial = null;
                 try
                 {
-                    serial = SerialPortHelper.InitSerialPort(cmd);
+                    serial = SerialPortHelper.InitSerialPort(portName);
                     serial.Open();
                 }
                 catch (Exception ex)
