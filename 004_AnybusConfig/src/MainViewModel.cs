@@ -801,9 +801,9 @@ namespace AnybusConfig
                 {
                     slice = size - (int)ptr;
                 }
-                var tt = SerialPortHelper.Read(port, addr + ptr, slice, 300);
-                Array.Copy(tt, 0, buff, ptr, tt.Length);
-                ptr += (UInt32)tt.Length;
+                var chunk = SerialPortHelper.Read(port, addr + ptr, slice, 300);
+                Array.Copy(chunk, 0, buff, ptr, chunk.Length);
+                ptr += (UInt32)chunk.Length;
             }
             return buff;
         }
@@ -1165,17 +1165,17 @@ namespace AnybusConfig
             // UInt32.
             UInt32 dt = (UInt32)(DateTime.Now - new DateTime(2000, 1, 1, 0, 0, 0)).TotalSeconds;
             buff.Write(dt.ToArray(), 0, ExtendMethods.Sizeof(dt));
-            byte[] t = null;
+            byte[] hash = null;
             if (!string.IsNullOrEmpty(password))
             {
-                t = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(password)).ToArray(0, 16);
+                hash = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(password)).ToArray(0, 16);
             }
             else
             {
-                t = new byte[16];
+                hash = new byte[16];
             }
 
-            buff.Write(t, 0, t.Length);
+            buff.Write(hash, 0, hash.Length);
             var vn = vendorName.ToArray(32);
             buff.Write(vn, 0, vn.Length);
             var dn = (devName ?? "").ToArray(32);
@@ -1300,26 +1300,26 @@ namespace AnybusConfig
                 MessageBox.Show(Application.Current.MainWindow, "未发现帮助文档", "错误", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.OK, MessageBoxOptions.None);
                 return;
             }
-            string filter = string.Empty;
+            string openCommand = string.Empty;
             var reg = Microsoft.Win32.Registry.ClassesRoot;
             try
             {
-                string r1 = reg.OpenSubKey(".pdf").GetValue(null).ToString();
-                if (!string.IsNullOrEmpty(r1))
+                string progId = reg.OpenSubKey(".pdf").GetValue(null).ToString();
+                if (!string.IsNullOrEmpty(progId))
                 {
-                    string r2 = reg.OpenSubKey(r1 + "\\shell\\Open\\Command").GetValue(null).ToString();
-                    if (!string.IsNullOrEmpty(r2))
+                    string command = reg.OpenSubKey(progId + "\\shell\\Open\\Command").GetValue(null).ToString();
+                    if (!string.IsNullOrEmpty(command))
                     {
-                        filter = r2;
+                        openCommand = command;
                     }
                 }
             }
             catch
             {
-                filter = string.Empty;
+                openCommand = string.Empty;
             }
 
-            if (!string.IsNullOrEmpty(filter))
+            if (!string.IsNullOrEmpty(openCommand))
             {
                 new Action(() =>
                 {

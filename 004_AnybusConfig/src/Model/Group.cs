@@ -222,15 +222,15 @@ namespace AnybusConfig.Model
 
         public void Rename(object para = null)
         {
-            RenameDialog RenameDialog = new RenameDialog();
-            RenameDialog.Owner = Application.Current.MainWindow;
-            RenameDialog.Rename = Text;
+            RenameDialog dialog = new RenameDialog();
+            dialog.Owner = Application.Current.MainWindow;
+            dialog.Rename = Text;
             // ShowDialog returns a nullable bool, and only an explicit true counts as
             // confirmation; closing the dialog keeps the old name.
-            if (RenameDialog.ShowDialog() == true)
+            if (dialog.ShowDialog() == true)
             {
                 // Leading and trailing spaces are trimmed, so " A " and "A" become the same name.
-                Text = RenameDialog.Rename.Trim();
+                Text = dialog.Rename.Trim();
             }
         }
 

@@ -372,12 +372,12 @@ namespace AnybusConfig.Model
 
         public void Rename(object para = null)
         {
-            RenameDialog RenameDialog = new RenameDialog();
-            RenameDialog.Owner = Application.Current.MainWindow;
-            RenameDialog.Rename = Text;
-            if (RenameDialog.ShowDialog() == true)
+            RenameDialog dialog = new RenameDialog();
+            dialog.Owner = Application.Current.MainWindow;
+            dialog.Rename = Text;
+            if (dialog.ShowDialog() == true)
             {
-                Text = RenameDialog.Rename.Trim();
+                Text = dialog.Rename.Trim();
             }
         }
 

@@ -2090,9 +2090,9 @@ namespace AnybusConfig.Model
         /// Every Create method copies by a JSON round trip, so the result shares no objects with
         /// its template.
         /// </summary>
-        public Frame CreateFrame(Frame proot)
+        public Frame CreateFrame(Frame proto)
         {
-            return JsonConvert.DeserializeObject<Frame>(JsonConvert.SerializeObject(proot));
+            return JsonConvert.DeserializeObject<Frame>(JsonConvert.SerializeObject(proto));
         }
         public Frame CreateFrame(int type)
         {
