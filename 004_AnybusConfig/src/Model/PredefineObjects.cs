@@ -148,7 +148,7 @@ namespace AnybusConfig.Model
             #region Byte
             // Index 0 of Frames. Each frame kind carries its value in Parameters[0], which the
             // code further down writes to directly.
-            var byteConst = new Frame()
+            var frame = new Frame()
             {
                 Text = "Byte",
                 Description = "Byte",
@@ -157,57 +157,57 @@ namespace AnybusConfig.Model
 
             // A constant frame has exactly one parameter. Code below relies on Parameters[0] being
             // this value.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Value",
                 Type = ParameterTypes.Byte,
                 Byte = 0
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region Word
             // The variable name is reused for every frame kind. Only Type and Parameters decide
             // what each frame is.
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Word",
                 Description = "Word",
                 Type = FrameTypes.WordConst
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Value",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 0
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
 
             #endregion
 
             #region DWord
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "DWord",
                 Description = "DWord",
                 Type = FrameTypes.DWordConst
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Value",
                 Type = ParameterTypes.UInt32,
                 UInt32 = 0
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region ByteLimit
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Byte Limit",
                 Description = "Byte Limit",
@@ -216,74 +216,74 @@ namespace AnybusConfig.Model
 
             // Maximum is added before Minimum, so Parameters[0] is the maximum and Parameters[1]
             // the minimum.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Maximum Value",
                 Type = ParameterTypes.Byte,
                 Byte = 0
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Minimum Value",
                 Type = ParameterTypes.Byte,
                 Byte = 0
             });
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region WordLimit
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Word Limit",
                 Description = "Word Limit",
                 Type = FrameTypes.WordLimit
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Maximum Value",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 0
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Minimum Value",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 0
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region DWordLimit
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "DWord Limit",
                 Description = "DWord Limit",
                 Type = FrameTypes.DWordLimit
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Maximum Value",
                 Type = ParameterTypes.UInt32,
                 UInt32 = 0
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Minimum Value",
                 Type = ParameterTypes.UInt32,
                 UInt32 = 0
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region Data
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Data",
                 Description = "Data",
@@ -292,14 +292,14 @@ namespace AnybusConfig.Model
 
             // Parameters[0] of a Data frame is the length and Parameters[1] the location. The
             // Write Single Coil template sets them by these indexes.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Data Length",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 1
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Data Location",
                 Type = ParameterTypes.UInt16,
@@ -308,7 +308,7 @@ namespace AnybusConfig.Model
 
             // Index is an enum value used as a position in Items, so this list must stay in the
             // same order as ByteSwapTypes.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Byte Swap",
                 Index = (int)ByteSwapTypes.NoSwap,
@@ -322,33 +322,33 @@ namespace AnybusConfig.Model
 
             });
 
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
 
             #endregion
 
             #region VariableLengthData
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Variable Data Object",
                 Description = "Variable Data Object",
                 Type = FrameTypes.Variable
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Data Location",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 0
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Maximum Data Length",
                 Type = ParameterTypes.UInt16,
                 UInt16 = 1
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Byte Swap",
                 Index = (int)ByteSwapTypes.NoSwap,
@@ -361,7 +361,7 @@ namespace AnybusConfig.Model
                 })
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "End Character Value",
                 Type = ParameterTypes.Byte,
@@ -370,7 +370,7 @@ namespace AnybusConfig.Model
 
             // The Items order, Enabled then Disabled, must match FillUnusedBytesTypes, because
             // Index stores the enum value.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Fill Unused Bytes",
                 Index = (int)FillUnusedBytesTypes.Disabled,
@@ -381,7 +381,7 @@ namespace AnybusConfig.Model
                 })
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Fillter Value",
                 Type = ParameterTypes.Byte,
@@ -389,7 +389,7 @@ namespace AnybusConfig.Model
             });
 
             // Index 4 selects the fifth item, "No Character".
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Object Delimiter",
                 Type = ParameterTypes.EnumIndex,
@@ -402,18 +402,18 @@ namespace AnybusConfig.Model
                     "No Character"
                 })
             });
-            root.Frames.Add(byteConst);
+            root.Frames.Add(frame);
             #endregion
 
             #region Checksum
-            byteConst = new Frame()
+            frame = new Frame()
             {
                 Text = "Checksum",
                 Type = FrameTypes.Checksum,
                 Description = "Checksum"
             };
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Error Check Start Byte",
                 UInt16 = 0,
@@ -421,7 +421,7 @@ namespace AnybusConfig.Model
             });
 
             // Items order must match ErrorCheckTypes, because Index holds the enum value.
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Error Check Type",
                 Type = ParameterTypes.EnumIndex,
@@ -434,7 +434,7 @@ namespace AnybusConfig.Model
                 })
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Error Check Type Combined With",
                 Type = ParameterTypes.EnumIndex,
@@ -446,7 +446,7 @@ namespace AnybusConfig.Model
                 Index = (int)ErrorCheckTypeCombindedWithTypes.None
             });
 
-            byteConst.Parameters.Add(new Parameter()
+            frame.Parameters.Add(new Parameter()
             {
                 Text = "Representation",
                 Type = ParameterTypes.EnumIndex,
@@ -458,7 +458,7 @@ namespace AnybusConfig.Model
             });
 
             // Uses the backing field, which is the same list as Frames.
-            root.frames.Add(byteConst);
+            root.frames.Add(frame);
             #endregion
             #endregion
 
